@@ -1,0 +1,7 @@
+namespace welraLia.valtaLio
+{
+    public interface deIEventHandler
+    {
+        void execute(deEventContext oContext);
+    }
+}

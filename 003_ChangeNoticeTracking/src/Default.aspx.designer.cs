@@ -1,0 +1,7 @@
+namespace ChangeNoticeTracking
+{
+    public partial class _Default
+    {
+        protected global::System.Web.UI.WebControls.GridView gdvCns;
+    }
+}

@@ -1,0 +1,9 @@
+namespace ChangeNoticeTracking
+{
+    public partial class SiteMaster
+    {
+        protected global::System.Web.UI.WebControls.ContentPlaceHolder HeadContent;
+        protected global::System.Web.UI.WebControls.Menu NavigationMenu;
+        protected global::System.Web.UI.WebControls.ContentPlaceHolder MainContent;
+    }
+}
