@@ -19,7 +19,7 @@ public class modGlobal {
     /// <returns>True if it was saved, False if an error.</returns>
     public static bool updateDefinitionXML(clsDataAccess oDA, string sXML, string updateFieldName, string updatedBy, string keyFieldName, string keyFieldValue, string tableName, ref string lastError) {
         bool bNonQuery = false;
-        if (oDA.connType == clsDataAccess.connectionType.MSACCESS)    {
+        if (oDA.connType == clsDataAccess.connectionType.oleDB)    {
             System.Data.OleDb.OleDbCommand oCommand = new System.Data.OleDb.OleDbCommand();
             oCommand.CommandText = string.Format("UPDATE {0} SET updatedBy='{1}', updatedOn={2}, {3}=? WHERE {4}='{5}'", tableName, sqlValue(updatedBy), getDateForDB(oDA.connectionString), updateFieldName, keyFieldName, sqlValue(keyFieldValue));
             System.Data.OleDb.OleDbParameter oParm = new System.Data.OleDb.OleDbParameter("parm1", System.Data.OleDb.OleDbType.LongVarChar);
@@ -27,7 +27,7 @@ public class modGlobal {
             oCommand.Parameters.Add(oParm);
             bNonQuery = oDA.NonQuery(ref oCommand);
         }
-        if (oDA.connType == clsDataAccess.connectionType.SQL)
+        if (oDA.connType == clsDataAccess.connectionType.sqlClient)
         {
             System.Data.SqlClient.SqlCommand oCommand = new System.Data.SqlClient.SqlCommand();
             oCommand.CommandText = string.Format("UPDATE {0} SET updatedBy='{1}', updatedOn={2}, {3}=@parm1 WHERE {4}='{5}'", tableName, sqlValue(updatedBy), "GETDATE()", updateFieldName, keyFieldName, sqlValue(keyFieldValue));
@@ -36,7 +36,7 @@ public class modGlobal {
             oCommand.Parameters.Add(oParm);
             bNonQuery = oDA.NonQuery(ref oCommand);
         }
-        if (oDA.connType == clsDataAccess.connectionType.MySQL) {
+        if (oDA.connType == clsDataAccess.connectionType.mySQLClient) {
             MySql.Data.MySqlClient.MySqlCommand oCommand = new MySql.Data.MySqlClient.MySqlCommand();
             oCommand.CommandText = string.Format("UPDATE {0} SET updatedBy='{1}', updatedOn={2}, {3}=@parm1 WHERE {4}='{5}'", tableName, sqlValue(updatedBy), "NOW()", updateFieldName, keyFieldName, sqlValue(keyFieldValue));
             MySql.Data.MySqlClient.MySqlParameter oParm = new MySql.Data.MySqlClient.MySqlParameter("parm1", MySql.Data.MySqlClient.MySqlDbType.LongText);
@@ -60,7 +60,7 @@ public class modGlobal {
     /// <returns>True if it was saved, False if an error.</returns>
     public static bool updateInstanceXML(clsDataAccess oDA, string sXML, string updateFieldName, string keyFieldName, string keyFieldValue, string tableName, ref string lastError) {
         bool bNonQuery = false;
-        if (oDA.connType == clsDataAccess.connectionType.MSACCESS)    {
+        if (oDA.connType == clsDataAccess.connectionType.oleDB)    {
             System.Data.OleDb.OleDbCommand oCommand = new System.Data.OleDb.OleDbCommand();
             oCommand.CommandText = string.Format("UPDATE {0} SET updatedOn={1}, {2}=? WHERE {3}='{4}'", tableName, getDateForDB(oDA.connectionString), updateFieldName, keyFieldName, sqlValue(keyFieldValue));
             System.Data.OleDb.OleDbParameter oParm = new System.Data.OleDb.OleDbParameter("parm1", System.Data.OleDb.OleDbType.LongVarChar);
@@ -68,7 +68,7 @@ public class modGlobal {
             oCommand.Parameters.Add(oParm);
             bNonQuery = oDA.NonQuery(ref oCommand);
         }
-        if (oDA.connType == clsDataAccess.connectionType.SQL)
+        if (oDA.connType == clsDataAccess.connectionType.sqlClient)
         {
             System.Data.SqlClient.SqlCommand oCommand = new System.Data.SqlClient.SqlCommand();
             oCommand.CommandText = string.Format("UPDATE {0} SET updatedOn={1}, {2}=@parm1 WHERE {3}='{4}'", tableName, "GETDATE()", updateFieldName, keyFieldName, sqlValue(keyFieldValue));
@@ -77,7 +77,7 @@ public class modGlobal {
             oCommand.Parameters.Add(oParm);
             bNonQuery = oDA.NonQuery(ref oCommand);
         }
-        if (oDA.connType == clsDataAccess.connectionType.MySQL)
+        if (oDA.connType == clsDataAccess.connectionType.mySQLClient)
         {
             MySql.Data.MySqlClient.MySqlCommand oCommand = new MySql.Data.MySqlClient.MySqlCommand();
             oCommand.CommandText = string.Format("UPDATE {0} SET updatedOn={1}, {2}=@parm1 WHERE {3}='{4}'", tableName, "NOW()", updateFieldName, keyFieldName, sqlValue(keyFieldValue));
@@ -99,16 +99,16 @@ public class modGlobal {
         return getDateForDB(getConnectionType(connectString));
     }
 
-    public static string getDateForDB(clsDataAccess.connectionType oConnType) {
-        if (oConnType == clsDataAccess.connectionType.SQL)
+    public static string getDateForDB(connectionType oConnType) {
+        if (oConnType == connectionType.SQL)
         {
             return "GETDATE()";
         }
-        if (oConnType == clsDataAccess.connectionType.ORACLE)
+        if (oConnType == connectionType.ORACLE)
         {
             return "SYSDATE";
         }
-        if (oConnType == clsDataAccess.connectionType.MSACCESS || oConnType == clsDataAccess.connectionType.MySQL)
+        if (oConnType == connectionType.MSACCESS || oConnType == connectionType.MySQL)
         {
             return "NOW()";
         }
@@ -119,32 +119,32 @@ public class modGlobal {
     /// Get the data access type based on the connection string passed in.
     /// </summary>
     /// <param name="connectString">Ado.net style connection string.</param>
-    /// <returns>clsDataAccess.connectionType</returns>
-    public static clsDataAccess.connectionType getConnectionType(string connectString) {
+    /// <returns>connectionType</returns>
+    public static connectionType getConnectionType(string connectString) {
         if (connectString.ToLower().Contains("sqloledb"))
         {
-            return clsDataAccess.connectionType.SQL;
+            return connectionType.SQL;
         }
         else
         {
             if (connectString.ToLower().Contains("oraoledb"))
             {
-                return clsDataAccess.connectionType.ORACLE;
+                return connectionType.ORACLE;
             }
             else
             {
                 if (connectString.ToLower().Contains("microsoft.ace"))
                 {
-                    return clsDataAccess.connectionType.MSACCESS;
+                    return connectionType.MSACCESS;
                 }
                 if (connectString.ToLower().Contains("mysql"))
                 {
-                    return clsDataAccess.connectionType.MySQL;
+                    return connectionType.MySQL;
                 }
                 else
                 {
                     //Default
-                    return clsDataAccess.connectionType.SQL;
+                    return connectionType.SQL;
                 }
             }
         }
@@ -304,7 +304,7 @@ public class modGlobal {
     }
 
     public static bool updateProperties(string connectString, string id, string idName, string tableName, Hashtable oProps, ref string sError) {
-        clsDataAccess.connectionType oCType = getConnectionType(connectString);
+        connectionType oCType = getConnectionType(connectString);
         try {
             if (oProps.Count == 0) {
                 return false;

@@ -454,7 +454,7 @@ namespace welraLia.taldaRo
 
             CSharpCodeProvider codeProvider = new CSharpCodeProvider();
             CompilerParameters parameters = new CompilerParameters();
-            parameters.ReferencedAssemblies.Add("system.dll");
+            parameters.ReferencedAssemblies.Add("System.dll");
             parameters.CompilerOptions = "/t:library";
             parameters.GenerateInMemory = true;
 

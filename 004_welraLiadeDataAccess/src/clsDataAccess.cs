@@ -834,6 +834,38 @@ namespace welraLia.deDataAccess
 
 
         /// <summary>
+        /// Executes a MySqlCommand query with its parameters and returns the DataTable of the result set
+        /// </summary>
+        /// <param name="oSqlComm">MySqlCommand with Parameters</param>
+        /// <returns>Returns a DataTable of the results of the query. Method will return null if an error occurs. Check the LastError Property.</returns>
+        public DataTable GetDataTable(MySqlCommand oSqlComm)
+        {
+            DataTable dt = new DataTable("ReturnDT");
+            try
+            {
+                oSqlComm.Connection = mySqlDBConn;
+                oSqlComm.Transaction = mySqlTrans;
+                MySqlDataAdapter da = new MySqlDataAdapter(oSqlComm);
+                da.Fill(dt);
+
+                if (m_setFieldNamesToUpper)
+                {
+                    foreach (DataColumn oColumn in dt.Columns)
+                    {
+                        oColumn.ColumnName = oColumn.ColumnName.ToUpper();
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                dt = null;
+                this.m_lastError = e.Message + Environment.NewLine + e.StackTrace;
+                writeError(e, "GetDataTable");
+            }
+            return dt;
+        }
+
+        /// <summary>
         /// Executes a stored procedure that returns a result set (i.e. uses SELECT)
         /// </summary>
         /// <param name="SPName">Name of the stored procedure that has a 'SELECT'</param>

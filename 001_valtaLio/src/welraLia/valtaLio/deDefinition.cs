@@ -67,9 +67,9 @@ namespace welraLia.valtaLio
             string checkIfSnapshotNameExistsSQL = string.Format("SELECT COUNT(snapshotID) FROM deDefinitionSnapshots WHERE defID='{0}' AND snapshotName LIKE '{1}'", sqlValue(m_defID), sqlValue(snapshotName));
             clsDataAccess oDataAccessForCheck;
             oDataAccessForCheck = new clsDataAccess(m_connectString, true);
-            // The direct (int) cast requires GetScalarValue to return a boxed Int32;
-            // copyDefinition parses the text form instead.
-            int isSnapshotNameExists = (int)oDataAccessForCheck.GetScalarValue(checkIfSnapshotNameExistsSQL);
+            // The count is parsed from its text form, as copyDefinition does, since MySQL gives a
+            // long where SQL Server gives an int.
+            int isSnapshotNameExists = int.Parse(oDataAccessForCheck.GetScalarValue(checkIfSnapshotNameExistsSQL).ToString());
             oDataAccessForCheck.Disconnect();            
             return (isSnapshotNameExists > 0);
         }
@@ -159,8 +159,20 @@ namespace welraLia.valtaLio
             // filters must match, so a snapshot saved under another definition never overwrites
             // this one; updatedOn is set by the database clock here rather than by
             // modGlobal.getDateForDB.
-            string updateDefinitionSql = @"UPDATE deDefinitions SET deDefinitions.defXML=deDefinitionSnapshots.defXML, deDefinitions.updatedOn = GETDATE() FROM deDefinitionSnapshots WHERE deDefinitions.defID = deDefinitionSnapshots.defID AND deDefinitions.defID='{0}' AND deDefinitionSnapshots.snapshotID='{1}'";
-            bool updated = oDataAccess.NonQuery(string.Format(updateDefinitionSql, sqlValue(m_defID), sqlValue(snapshotID)));
+            bool updated;
+            // MySQL has no UPDATE ... FROM; it joins the two tables in the UPDATE itself.
+            if (m_oConnType == connectionType.MySQL)
+            {
+                MySql.Data.MySqlClient.MySqlCommand oCommand = new MySql.Data.MySqlClient.MySqlCommand("UPDATE deDefinitions INNER JOIN deDefinitionSnapshots ON deDefinitions.defID = deDefinitionSnapshots.defID SET deDefinitions.defXML=deDefinitionSnapshots.defXML, deDefinitions.updatedOn = NOW() WHERE deDefinitions.defID=@defID AND deDefinitionSnapshots.snapshotID=@snapshotID");
+                oCommand.Parameters.AddWithValue("@defID", m_defID);
+                oCommand.Parameters.AddWithValue("@snapshotID", snapshotID);
+                updated = oDataAccess.NonQuery(ref oCommand);
+            }
+            else
+            {
+                string updateDefinitionSql = @"UPDATE deDefinitions SET deDefinitions.defXML=deDefinitionSnapshots.defXML, deDefinitions.updatedOn = GETDATE() FROM deDefinitionSnapshots WHERE deDefinitions.defID = deDefinitionSnapshots.defID AND deDefinitions.defID='{0}' AND deDefinitionSnapshots.snapshotID='{1}'";
+                updated = oDataAccess.NonQuery(string.Format(updateDefinitionSql, sqlValue(m_defID), sqlValue(snapshotID)));
+            }
             oDataAccess.Disconnect();
             return updated;
         }

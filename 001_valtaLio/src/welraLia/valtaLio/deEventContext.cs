@@ -7,7 +7,7 @@ namespace welraLia.valtaLio {
     /// </summary>
     public class deEventContext
     {
-        clsDataAccess.connectionType m_oConnType;
+        connectionType m_oConnType;
         #region Member Variables
         /// <summary>
         /// Member variable holding the eventID

@@ -276,7 +276,7 @@ namespace welraLia.valtaLio
             // Only MSSQL, MSACCESS, ORACLE and MySQL set a query. Any other connection type leaves
             // sSQL empty.
             string sSQL = "";
-            if (m_oConnType == connectionType.MSSQL || m_oConnType == connectionType.MSACCESS)
+            if (m_oConnType == connectionType.SQL || m_oConnType == connectionType.MSACCESS)
             {
                 sSQL = "SELECT TOP 1 eventID FROM deEventPublisher WHERE eventStatus='published' ORDER BY eventPriority DESC";
             }

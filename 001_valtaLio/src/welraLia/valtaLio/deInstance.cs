@@ -1150,7 +1150,7 @@ namespace welraLia.valtaLio
             // Otherwise this throws, or a later line fails on null.
             clsExecutionIteration iteration = figure.getIteration(int.Parse(sIteration));
 
-            iteration.setProperty("stepExecStatus", stepState.Complete.ToString());
+            iteration.setProperty("stepExecStatus", stepState.complete.ToString());
 
             iteration.returnValue = sReturnVal;
 
@@ -1222,7 +1222,7 @@ namespace welraLia.valtaLio
             if (sReturnVal == "error")
             {
                 iteration.addMessage("error", "Child workflow failed...");
-                engine.setStatus(executionStatus.Error);
+                engine.setStatus(executionStatus.error);
                 // oProps is reused as the update set, so it is cleared first. This keeps the
                 // INSTANCEXML and other columns just read from being written back here.
                 oProps.Clear();

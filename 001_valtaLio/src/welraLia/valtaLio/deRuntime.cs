@@ -213,7 +213,7 @@ namespace welraLia.valtaLio
                 {
                     sParentPassVarsReturnValue = "error";
                 }
-                stepState oFinishStatus = oEngine.getStatus == "finish" ? stepState.Completed : stepState.Error;
+                stepState oFinishStatus = oEngine.getStatus == "finish" ? stepState.complete : stepState.error;
 
                 sql = String.Format("SELECT parentInstanceID, parentStepID, parentStepIteration, passVariablesToParent FROM deInstances WHERE instanceID='{0}' AND executeParent=1", instanceID);
                 oTable = oData.GetDataTable(sql);

@@ -352,7 +352,7 @@ namespace welraLia.valtaLio
             // Only one row is requested because only the reader's column schema is needed, not the
             // data. With a connection type other than SQL Server or Oracle, sSQL stays empty and
             // ExecuteReader fails.
-            if( modGlobal.getConnectionType(m_connectString) == connectionType.SQLSERVER )
+            if( modGlobal.getConnectionType(m_connectString) == connectionType.SQL )
                 sSQL = String.Format("SELECT Top 1 * FROM {0}", tableName);
             if (modGlobal.getConnectionType(m_connectString) == connectionType.ORACLE)
                 sSQL = String.Format("SELECT * FROM {0} WHERE ROWNUM < 2", tableName);
@@ -1183,12 +1183,22 @@ namespace welraLia.valtaLio
         {
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
             string sSQL = "";
-            if (m_oConnType == connectionType.SQLSERVER)
+            if (m_oConnType == connectionType.SQL)
                 sSQL = String.Format("SELECT TOP 1 defID FROM deDefinitions WHERE defName Like '{0}'", sqlText(defName));
             if (m_oConnType == connectionType.ORACLE)
                 sSQL = String.Format("SELECT defID FROM deDefinitions WHERE defName Like '{0}' AND ROWNUM < 2", sqlText(defName));
-            // With a connection type other than SQL Server or Oracle, sSQL stays empty.
-            DataTable oDefs = oData.GetDataTable(sSQL);
+            DataTable oDefs;
+            // MySQL takes the name as a parameter.
+            if (m_oConnType == connectionType.MySQL)
+            {
+                MySql.Data.MySqlClient.MySqlCommand oCommand = new MySql.Data.MySqlClient.MySqlCommand("SELECT defID FROM deDefinitions WHERE defName LIKE @defName LIMIT 1");
+                oCommand.Parameters.AddWithValue("@defName", defName);
+                oDefs = oData.GetDataTable(oCommand);
+            }
+            else
+            {
+                oDefs = oData.GetDataTable(sSQL);
+            }
             m_sError = oData.lastError;
             if (oDefs != null && oDefs.Rows.Count > 0) //get the first one in the list
             {
