@@ -241,7 +241,7 @@ namespace welraLia.valtaLio {
                 }
                 else
                 {
-                    oDic[sPath] = 0;
+                    oDic[sPath] = 1;
                 }
                 oDic2[sPath] = sInstanceID;
             }

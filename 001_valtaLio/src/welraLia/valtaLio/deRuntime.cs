@@ -563,7 +563,7 @@ namespace welraLia.valtaLio
                 foreach (DataRow dr in oTable.Rows)
                 {
                     string instanceID = dr["INSTANCEID"].ToString();
-                    retVal[instanceID] = new deDefinition(m_connectString, instanceID, m_externalUserID, m_userID);
+                    retVal[instanceID] = new deInstance(m_connectString, instanceID, m_externalUserID, m_userID);
                 }
                 oData.Disconnect();
             }

@@ -128,7 +128,7 @@ namespace welraLia.valtaLio
                         }
                         else if (oRefAttr.Value.ToString() != oDBAttribute.Value.ToString())
                         {
-                            oDataTypeDiffs.Rows.Add(new object[] { sRefDTName, sRefDTPropName, oRefAttr.Value.ToString(), oDBAttribute.Value.ToString(), "data type property does not match" });
+                            oDataTypeDiffs.Rows.Add(new object[] { sRefDTName, sRefDTPropName, oDBAttribute.Value.ToString(), oRefAttr.Value.ToString(), "data type property does not match" });
                         }
                     }
                 }
