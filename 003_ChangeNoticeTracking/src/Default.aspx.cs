@@ -1,7 +1,6 @@
 using welraLia.valtaLio;
 using welraLia.deDataAccess;
 using System;
-using System.Data.OleDb;
 using System.Web;
 using System.Web.UI;
 using System.Web.UI.WebControls;
@@ -17,10 +16,8 @@ namespace ChangeNoticeTracking
             //firstly, we need to connect to the app_db
             clsDataAccess db = new clsDataAccess(clsConfig.appConnectString);
             //now create and excutre the sql query
-            OleDbDataReader dr = db.GetSqlDataReader("SELECT * FROM cnData ORDER BY cnCreatedOn DESC");
-            gdvCns.DataSource = dr;
+            gdvCns.DataSource = db.GetDataTable("SELECT * FROM cnData ORDER BY cnCreatedOn DESC");
             gdvCns.DataBind();
-            dr.Close();
             //colse the connection
             db.Disconnect();
         }
