@@ -273,7 +273,7 @@ namespace welraLia.valtaLio
         {
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
 
-            // Only MSSQL, MSACCESS, ORACLE and MySQL set a query. Any other connection type leaves
+            // Only SQL, MSACCESS, ORACLE and MySQL set a query. Any other connection type leaves
             // sSQL empty.
             string sSQL = "";
             if (m_oConnType == connectionType.SQL || m_oConnType == connectionType.MSACCESS)

@@ -34,7 +34,7 @@ namespace welraLia.valtaLio
             m_connectString = databaseConnectString;  
             m_externalUserID = externalUserID;
             // The connection type is resolved once here. getDefUsingName and createDefinition rely
-            // on it to choose SQL Server or Oracle syntax.
+            // on it to choose SQL Server, Oracle or MySQL syntax.
             m_oConnType = modGlobal.getConnectionType(m_connectString);
 
             // m_userID is passed by ref so that it receives the workflow user id, whether the user
