@@ -71,7 +71,7 @@ CREATE TABLE IF NOT EXISTS deEngineAlerts (
 );
 
 -- deTaskDueDate is VARCHAR: deRuntime.extendTask writes DateTime.ToString() into it.
--- deTaskStarted is VARCHAR too: nothing in 001 writes it, so a step may write .NET text.
+-- deTaskStarted is VARCHAR too: deTaskStep writes DateTime.Now into it.
 -- deTaskName, deTaskBody, deRoutedItem are read by the site (viewTask) through getTask.
 CREATE TABLE IF NOT EXISTS deTasks (
   deTaskID VARCHAR(64) NOT NULL PRIMARY KEY,

@@ -412,8 +412,6 @@ namespace welraLia.taldaRo
                 }
 
 
-                bool isWaiting = false;
-
                 stepState _oStepState = stepState.notCompleted;
 
 
@@ -438,26 +436,22 @@ namespace welraLia.taldaRo
                     //---process connections
                     _oStepState = processFigure(oTargetFigure, oCurrentConnection, oVarsDic, null);
 
-                    if (_oStepState == stepState.wait)
-                    {
-                        isWaiting = true;                        
-                    }
-
-                    // Stops at the first error, and later connections are not run. A wait seen
-                    // earlier still wins over the error in the status below.
+                    // Stops at the first error, and later connections are not run.
                     if (_oStepState == stepState.error)
                     {
                         break;
                     }
                 }
 
-                if (isWaiting)
-                {
-                    _oModel.status = executionStatus.sleeping;
-                }
-                else if (_oStepState == stepState.error)
+                // As in processFromFigure, an error wins, and sleep versus finish is decided by
+                // whether any step in the whole model is still waiting, not by the last branch.
+                if (_oStepState == stepState.error)
                 {
                     _oModel.status = executionStatus.error;
+                }
+                else if (_oModel.hasWaitSteps())
+                {
+                    _oModel.status = executionStatus.sleeping;
                 }
                 else
                 {

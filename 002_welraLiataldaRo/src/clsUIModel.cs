@@ -264,8 +264,8 @@ namespace welraLia.taldaRo
         }
 
         /// <summary>
-        /// Where a reset instance goes on: the latest completed run that is left, whose figure's
-        /// outgoing connections lead back to the reset point, and its return value.
+        /// Where a reset instance goes on: the latest completed run that is left, and its return
+        /// value.
         /// </summary>
         public bool getStartAfterReset(ref string sFigureID, ref string sReturnVal)
         {
@@ -281,7 +281,7 @@ namespace welraLia.taldaRo
         }
 
         /// <summary>
-        /// Removes the latest run of the figure and every run after it.
+        /// Collects the latest run of the figure and every run after it; the caller removes them.
         /// </summary>
         public bool resetBackToLastFigureIteration(string stepID, ref Dictionary<int, clsExecutionIteration> oCleanupItems)
         {
@@ -289,12 +289,11 @@ namespace welraLia.taldaRo
             if (oRuns.Count == 0) return false;
 
             collectRunsFrom(oRuns[oRuns.Count - 1].id(), oCleanupItems);
-            removeRuns(oCleanupItems);
             return true;
         }
 
         /// <summary>
-        /// Removes the first run of the figure and every run after it.
+        /// Collects the first run of the figure and every run after it; the caller removes them.
         /// </summary>
         public bool resetBackToFirstFigureIteration(string stepID, ref Dictionary<int, clsExecutionIteration> oCleanupItems)
         {
@@ -302,7 +301,6 @@ namespace welraLia.taldaRo
             if (oRuns.Count == 0) return false;
 
             collectRunsFrom(oRuns[0].id(), oCleanupItems);
-            removeRuns(oCleanupItems);
             return true;
         }
 
@@ -341,20 +339,6 @@ namespace welraLia.taldaRo
             foreach (KeyValuePair<int, clsExecutionIteration> oItem in getExecutionIterations())
             {
                 if (oItem.Key >= executionID) { oCleanupItems[oItem.Key] = oItem.Value; }
-            }
-        }
-
-        private void removeRuns(Dictionary<int, clsExecutionIteration> oCleanupItems)
-        {
-            foreach (clsExecutionIteration oRun in oCleanupItems.Values)
-            {
-                int iterationNumber = oRun.iterationNumber();
-                clsFigure oFigure = oRun.getFigure();
-                oFigure.removeIteration(oRun);
-                foreach (clsConnection oConnection in oFigure.getOutGoingConnections())
-                {
-                    oConnection.removeIteration(iterationNumber);
-                }
             }
         }
     }

@@ -271,6 +271,23 @@ namespace welraLia.Tests
         }
 
         [Fact]
+        public void updateStepPathsPutsEachFileNameInTheNewFolder()
+        {
+            DataTable oSaved = wf.db(d => d.GetDataTable("SELECT stepID, stepDLLPath FROM deStepDefs"));
+            try
+            {
+                Assert.True(oDesign.updateStepPaths("/srv/steps"));
+                Assert.Equal(new[] { "/srv/steps", "/srv/steps/welraLia.valtaLio.dll" }, new[] { "start", "task" }.Select(s =>
+                    wf.db(d => d.GetScalarValue("SELECT stepDLLPath FROM deStepDefs WHERE stepName='" + s + "'")).ToString()));
+            }
+            finally
+            {
+                foreach (DataRow oRow in oSaved.Rows)
+                    wf.db(d => d.updateRecord("deStepDefs", new Hashtable { { "stepID", oRow["STEPID"] }, { "stepDLLPath", oRow["STEPDLLPATH"] } }, "stepID"));
+            }
+        }
+
+        [Fact]
         public void compareConfigurationSettingsReportsWhatTheDatabaseLacks()
         {
             string sType = importDataType("ns.db"), sMissing = "step" + wf.id();

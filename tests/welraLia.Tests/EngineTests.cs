@@ -126,6 +126,16 @@ namespace welraLia.Tests
             SortedList<int, clsExecutionIteration> oRuns = oEngine.getUIModel().getExecutionIterations();
             Assert.Equal(new[] { "s", "a", "b", "sync", "end" }, oRuns.Values.Select(r => r.getFigure().id));
             Assert.Equal("complete", oRuns.Values[3].getProperty("stepExecStatus"));
+            Assert.Equal("finish", oEngine.getStatus);
+        }
+
+        [Fact]
+        public void aWaitInAnEarlierBranchKeepsTheRunSleeping()
+        {
+            clsEngine oEngine = run(null, figure("s", "start"), figure("x", "step"), figure("w", "step", "state:wait"), figure("y", "step"),
+                link("s", "x"), link("x", "w"), link("x", "y"));
+            Assert.Equal("sleeping", oEngine.getStatus);
+            Assert.Equal("w", oEngine.getUIModel().getWaitStepNames());
         }
 
         [Fact]
@@ -140,6 +150,8 @@ namespace welraLia.Tests
             Assert.True(oModel.resetBackToFigure("w", "1", ref oCleanup));
             Assert.Equal(new[] { 2 }, oCleanup.Keys);
             Assert.True(oModel.resetBackToLastFigureIteration("a", ref oCleanup));
+            Assert.Equal(new[] { 1, 2 }, oCleanup.Keys.OrderBy(k => k));
+            foreach (clsExecutionIteration oRun in oCleanup.Values) oRun.getFigure().removeIteration(oRun);
             Assert.Equal(new[] { "s" }, oModel.getExecutionIterations().Values.Select(r => r.getFigure().id));
 
             string sFigureID = "", sReturnVal = "x";

@@ -118,7 +118,53 @@ namespace welraLia.Tests
             Assert.Equal(new[] { "start", "t1", "t2" }, oInstance.getExecutionIterations().Values.Select(r => r.getFigure().id));
         }
 
+        [Fact]
+        public void resetBackToLastAndFirstFigureIterationRemoveTheTasksOfTheRemovedRuns()
+        {
+            deInstance oInstance = atFirstTask(2);
+            completeFirstTask(oInstance);
+            Assert.True(oInstance.resetBackToLastFigureIteration("t2"));
+            Assert.True(oInstance.execute());
+            Assert.True(runUntil(oInstance, () => openTasks(oInstance).Length > 0));
+            Assert.Single(openTasks(oInstance));
+
+            Assert.True(oInstance.resetBackToFirstFigureIteration("t1"));
+            Assert.Empty(openTasks(oInstance));
+        }
+
+        [Fact]
+        public void continueRouteStepDropsOnlyItsOwnInstancesTimeoutAlerts()
+        {
+            deDefinition oDef = newDef(1);
+            deInstance oInstance = atFirstTask(1, oDef), oOther = atFirstTask(1, oDef);
+            Assert.True(oInstance.createEngineAlert("t1", new Hashtable(), "timeout") && oOther.createEngineAlert("t1", new Hashtable(), "timeout"));
+
+            Assert.True(oInstance.continueRouteStep("t1", "completed", "1"));
+            Assert.Equal(0, wf.count("deEngineAlerts", where(oInstance, "returnValue='timeout'")));
+            Assert.Equal(1, wf.count("deEngineAlerts", where(oOther, "returnValue='timeout'")));
+        }
+
         // runtime admin
+
+        [Fact]
+        public void anEngineErrorLeavesTheInstanceInErrorAndListedWithErrors()
+        {
+            deInstance oInstance = atFirstTask(1);
+            Assert.True(oInstance.createEngineAlert("missing", new Hashtable(), "completed"));
+            Assert.True(runUntil(oInstance, () => true));
+
+            Assert.Equal("error", status(oInstance));
+            Assert.True(oRuntime.getInstances(instanceStatus.WithErrors).ContainsKey(oInstance.instanceID));
+        }
+
+        [Fact]
+        public void getInstancesRunningListsAnExecutingInstance()
+        {
+            deInstance oInstance = newDef(1).createInstance("rt running");
+            Assert.True(oInstance.execute(vars("1")));
+            Assert.Equal("executing", status(oInstance));
+            Assert.True(oRuntime.getInstances(instanceStatus.Running).ContainsKey(oInstance.instanceID));
+        }
 
         [Fact]
         public void alertCountsFollowTheQueueAndClearEngineAlertsDropsTheProcessedOnes()
@@ -205,6 +251,22 @@ namespace welraLia.Tests
             DataRow oAction = aRows.Single(r => r["KEY"].ToString() == "TaskAction");
             Assert.Equal("t1", oAction["STEPNAME"]);
             Assert.EndsWith("a value of: completed", oAction["MSG"].ToString());
+        }
+
+        [Fact]
+        public void statisticsLeaveOutTheRunOfAWaitingSynchronize()
+        {
+            string sXML = wf.taskDef(1).Replace("</process>", EngineTests.figure("sync", "synchronize") + EngineTests.link("t1", "sync") + EngineTests.link("start", "sync") + "</process>");
+            deDefinition oDef = newDef(sXML);
+            deInstance oInstance = atFirstTask(1, oDef);
+            Assert.Equal("t1|sync", oInstance.getProperties("waitSteps")["WAITSTEPS"]);
+            deBusinessIntelligence oBI = new deBusinessIntelligence(testDb.connectString);
+
+            DataTable oTrail = oBI.getAuditTrailForInstance(oInstance.getProperties("instanceXML")["INSTANCEXML"].ToString());
+            Assert.Equal(new[] { "start", "t1" }, oTrail.Rows.Cast<DataRow>().Select(r => r["STEPNAME"].ToString()).Distinct());
+            Hashtable oVarNames = new Hashtable();
+            Assert.Equal(new[] { "start", "task" }, oBI.getVariableStates(oInstance.instanceID, ref oVarNames).Values.Select(e => e.GetAttribute("figureType")));
+            Assert.Equal(1, oBI.getMostLeastCommonPath(oDef.defID)["MaxInstance"].high);
         }
 
         [Fact]

@@ -296,7 +296,8 @@ namespace welraLia.valtaLio {
             List<int> execIDs = new List<int>();
             XmlDocument oInstance = new XmlDocument();
             oInstance.LoadXml(sInstanceXML);
-            XmlNodeList oIDs = oInstance.SelectNodes("//figure/execution");
+            // A synchronize figure waiting for its other branches has a run with no id yet.
+            XmlNodeList oIDs = oInstance.SelectNodes("//figure/execution[@id]");
             foreach (XmlElement oNode in oIDs)
             {
                 int execID = int.Parse(oNode.Attributes["id"].Value.ToString());
@@ -330,7 +331,7 @@ namespace welraLia.valtaLio {
             //Build the path.
             XmlDocument oDoc = new XmlDocument();
             oDoc.LoadXml(sInstanceXML);
-            string sPath = "//figure/execution";
+            string sPath = "//figure/execution[@id]";
             StringBuilder sbPath = new StringBuilder();
             XmlNodeList oNodes = oDoc.SelectNodes(sPath);
             SortedList<int, string> oSorted = new SortedList<int, string>();
@@ -369,7 +370,7 @@ namespace welraLia.valtaLio {
             //Get the history.
             XmlDocument oDoc = new XmlDocument();
             oDoc.LoadXml(sInstance);
-            XmlNodeList oNodes = oDoc.SelectNodes("//execution");
+            XmlNodeList oNodes = oDoc.SelectNodes("//execution[@id]");
             int iFlag = 0;
             foreach (XmlElement oNode in oNodes)
             {

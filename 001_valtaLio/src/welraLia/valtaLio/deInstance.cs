@@ -487,10 +487,9 @@ namespace welraLia.valtaLio
             model.loadModelXML(oProps["INSTANCEXML"].ToString());
 
             bool bRetVal = model.resetBackToLastFigureIteration(sStepID, ref modelCleanupItems);
+            cleanupStepInstanceDataForResetStep(modelCleanupItems);
 
-            // The return value of the model reset is overwritten here. Unlike resetBackToFigure,
-            // this method does not call cleanupStepInstanceDataForResetStep, so tasks, links and
-            // child instances of the removed iterations stay in the database.
+            // The return value of the model reset is overwritten here.
             bRetVal = updateInstanceXML(model.getModelXML(), executionStatus.Reset);
             return bRetVal;
         }
@@ -515,9 +514,9 @@ namespace welraLia.valtaLio
             model.loadModelXML(oProps["INSTANCEXML"].ToString());
 
             bool bRetVal = model.resetBackToFirstFigureIteration(sStepID, ref modelCleanupItems);
+            cleanupStepInstanceDataForResetStep(modelCleanupItems);
 
-            // The model result is discarded here too. Only the XML save decides the return value,
-            // and no database rows are cleaned up.
+            // The model result is discarded here too. Only the XML save decides the return value.
             bRetVal = updateInstanceXML(model.getModelXML(), executionStatus.Reset);
             return bRetVal;
         }
@@ -1132,10 +1131,9 @@ namespace welraLia.valtaLio
         public bool continueRouteStep(string sStepID, string sReturnVal, string sIteration, Hashtable oVariables)
         {
             clsDataAccess oDb = new clsDataAccess(m_connectString,true);
-            // Pending timeout alerts for this step are deleted before it continues, so a later
-            // timeout does not fire for a step that has already finished. The filter matches on
-            // startStep only and does not include the instance ID.
-            string sSQL = "DELETE FROM deEngineAlerts WHERE startStep='" + sqlText(sStepID) + "' AND returnValue='timeout'";
+            // Pending timeout alerts for this step of this instance are deleted before it
+            // continues, so a later timeout does not fire for a step that has already finished.
+            string sSQL = "DELETE FROM deEngineAlerts WHERE instanceID='" + sqlText(m_instanceID) + "' AND startStep='" + sqlText(sStepID) + "' AND returnValue='timeout'";
             oDb.NonQuery(sSQL);
 
             deDesign d = new deDesign(m_connectString, m_externalUserID);

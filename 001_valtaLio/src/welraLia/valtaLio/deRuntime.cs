@@ -178,7 +178,7 @@ namespace welraLia.valtaLio
             }
             catch (Exception ex)
             {
-                oInstance.changeStatus(instanceStatus.WithErrors);
+                oEngine.setStatus(executionStatus.error);
                 m_sError = ex.Message;
             }
 
@@ -580,7 +580,9 @@ namespace welraLia.valtaLio
             string localClause = "SELECT instanceID FROM deInstances WHERE parentInstanceID IS NULL";
             if (oType != instanceStatus.All)
             {
-                localClause += String.Format(" AND status='{0}'", oType.ToString());
+                // The engine writes Running and WithErrors under its own names, executing and error.
+                string sEngineStatus = oType == instanceStatus.Running ? executionStatus.executing.ToString() : oType == instanceStatus.WithErrors ? executionStatus.error.ToString() : oType.ToString();
+                localClause += String.Format(" AND status='{0}'", sEngineStatus);
             }
             try
             {

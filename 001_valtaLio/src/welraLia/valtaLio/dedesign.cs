@@ -1289,10 +1289,6 @@ namespace welraLia.valtaLio
         /// <returns>Returns true</returns>
         private bool updatePaths(string newPath, string idField, string pathField, string tableName)
         {
-            // A trailing backslash is ensured so the file name can be appended directly.
-            if (!newPath.EndsWith("\\"))
-                newPath += "\\";
-
             string sSQL = String.Format("SELECT {0}, {1} FROM {2}", idField, pathField, tableName);
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
             DataTable oStepRes = oData.GetDataTable(sSQL);
@@ -1301,10 +1297,11 @@ namespace welraLia.valtaLio
             {
                 string sStepID = oStepRow[idField].ToString();
                 string sStepDLL = oStepRow[pathField].ToString();
-                // Only the file name is kept, and its folder is replaced. "C:\old\steps\a.dll"
-                // with newPath "D:\new" becomes "D:\new\a.dll".
-                string[] sParts = sStepDLL.Split('\\');
-                string sNewStepDLL = newPath + sParts[sParts.Length - 1];
+                // Only the file name is kept, and its folder is replaced with this machine's
+                // separator. "C:\old\steps\a.dll" or "/old/steps/a.dll" with newPath "/new"
+                // becomes "/new/a.dll" here; a step with no DLL gets the folder alone.
+                string[] sParts = sStepDLL.Split('\\', '/');
+                string sNewStepDLL = Path.Combine(newPath, sParts[sParts.Length - 1]);
                 sSQL = String.Format("UPDATE {0} SET {1}='{2}' WHERE {3}='{4}'", tableName, pathField, sqlText(sNewStepDLL), idField, sqlText(sStepID));
                 oData.NonQuery(sSQL);
                 m_sError = oData.lastError;
