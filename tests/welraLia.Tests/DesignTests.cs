@@ -277,8 +277,8 @@ namespace welraLia.Tests
             try
             {
                 Assert.True(oDesign.updateStepPaths("/srv/steps"));
-                Assert.Equal(new[] { "/srv/steps", "/srv/steps/welraLia.valtaLio.dll" }, new[] { "start", "task" }.Select(s =>
-                    wf.db(d => d.GetScalarValue("SELECT stepDLLPath FROM deStepDefs WHERE stepName='" + s + "'")).ToString()));
+                DataTable oPaths = wf.db(d => d.GetDataTable("SELECT stepName, stepDLLPath FROM deStepDefs"));
+                Assert.Equal(new[] { "/srv/steps", "/srv/steps/welraLia.valtaLio.dll" }, new[] { "start", "task" }.Select(s => wf.rows(oPaths, "STEPNAME", s)[0]["STEPDLLPATH"]));
             }
             finally
             {
