@@ -32,7 +32,7 @@ CREATE TABLE IF NOT EXISTS deDefinitionSnapshots (
 
 -- endDateTime is VARCHAR: deRuntime.processInstanceItems writes '{DateTime.Now}' into it.
 -- executeParent/passVariablesToParent: deRuntime.runEngine tests executeParent=1 and
--- casts passVariablesToParent to bool, so neither may be NULL.
+-- converts passVariablesToParent to bool, so neither may be NULL.
 CREATE TABLE IF NOT EXISTS deInstances (
   instanceID VARCHAR(64) NOT NULL PRIMARY KEY,
   instanceName VARCHAR(255),

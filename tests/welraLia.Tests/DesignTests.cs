@@ -200,7 +200,7 @@ namespace welraLia.Tests
         [Fact]
         public void importedDataTypeAndStepAreExportedAndNotImportedTwice()
         {
-            string sType = importDataType(), sName = "step" + wf.id(), sStepID = "", sOtherID = "";
+            string sType = importDataType(), sName = "Step" + wf.id(), sStepID = "", sOtherID = "";
             XmlElement oType = (XmlElement)xml(oDesign.exportDataType(sType)).SelectSingleNode("/propertyTypes/propertyType");
             Assert.Equal(new[] { sType, "ns.type", "types.dll" }, new[] { "name", "namespace", "DLL" }.Select(a => oType.GetAttribute(a)));
             Assert.False(oDesign.importDataType(oType.OwnerDocument));
@@ -211,7 +211,7 @@ namespace welraLia.Tests
             Assert.Equal(new[] { sStepID, typeof(clsTestStep).Assembly.Location }, new[] { oItem.GetAttribute("id"), oItem.GetAttribute("DLL") });
             XmlElement oProp = (XmlElement)oItem.SelectSingleNode("properties/property[@name='set']");
             Assert.Equal(new[] { sType, "true" }, new[] { oProp.GetAttribute("dataType"), oProp.GetAttribute("required") });
-            Assert.NotNull(oItem.SelectSingleNode("returns/return[@value='done']"));
+            Assert.Equal("Done", ((XmlElement)oItem.SelectSingleNode("returns/return[@value='done']")).GetAttribute("label"));
             Assert.Equal(sStepID, oDesign.getStepsForCategory(engineCategoryID())[sName]);
 
             Assert.False(oDesign.importStep(stepXML(sName, sType), ref sOtherID));

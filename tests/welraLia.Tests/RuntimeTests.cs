@@ -106,6 +106,8 @@ namespace welraLia.Tests
         public void resetBackToFigureAndExecuteResumeAtTheResetPoint()
         {
             deInstance oInstance = atFirstTask(2);
+            Assert.False(oInstance.resetBackToFigure("t2", "1"));
+            Assert.Equal("sleeping", status(oInstance));
             completeFirstTask(oInstance);
             Assert.True(oInstance.resetBackToFigure("t2", "1"));
             Assert.Equal("Reset", status(oInstance));
@@ -122,6 +124,8 @@ namespace welraLia.Tests
         public void resetBackToLastAndFirstFigureIterationRemoveTheTasksOfTheRemovedRuns()
         {
             deInstance oInstance = atFirstTask(2);
+            Assert.False(oInstance.resetBackToLastFigureIteration("t2") || oInstance.resetBackToFirstFigureIteration("t2"));
+            Assert.Equal("sleeping", status(oInstance));
             completeFirstTask(oInstance);
             Assert.True(oInstance.resetBackToLastFigureIteration("t2"));
             Assert.True(oInstance.execute());
@@ -144,6 +148,21 @@ namespace welraLia.Tests
             Assert.Equal(1, wf.count("deEngineAlerts", where(oOther, "returnValue='timeout'")));
         }
 
+        [Fact]
+        public void taskAndResetCallsGiveBackTheirConnections()
+        {
+            long[] aCounts = new long[2];
+            for (int i = 0; i < 2; i++)  // the first round fills the connection pool
+            {
+                deInstance oInstance = atFirstTask(2);
+                oInstance.getTasks();
+                completeFirstTask(oInstance);
+                Assert.True(oInstance.resetBackToFigure("t1", "1"));
+                aCounts[i] = wf.count("information_schema.PROCESSLIST", "USER='welralia'");
+            }
+            Assert.Equal(aCounts[0], aCounts[1]);
+        }
+
         // runtime admin
 
         [Fact]
@@ -164,6 +183,7 @@ namespace welraLia.Tests
             Assert.True(oInstance.execute(vars("1")));
             Assert.Equal("executing", status(oInstance));
             Assert.True(oRuntime.getInstances(instanceStatus.Running).ContainsKey(oInstance.instanceID));
+            Assert.IsType<deInstance>(oRuntime.getInstances(oInstance.getProperties("createdBy")["CREATEDBY"].ToString())[oInstance.instanceID]);
         }
 
         [Fact]

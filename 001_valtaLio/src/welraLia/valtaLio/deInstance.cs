@@ -446,6 +446,7 @@ namespace welraLia.valtaLio
 
                 DataTable dt = oDb.GetDataTable(sSQL);
                 m_sError = oDb.lastError;
+                oDb.Disconnect();
 
                 foreach (System.Data.DataRow oRow in dt.Rows)
                 {
@@ -489,8 +490,8 @@ namespace welraLia.valtaLio
             bool bRetVal = model.resetBackToLastFigureIteration(sStepID, ref modelCleanupItems);
             cleanupStepInstanceDataForResetStep(modelCleanupItems);
 
-            // The return value of the model reset is overwritten here.
-            bRetVal = updateInstanceXML(model.getModelXML(), executionStatus.Reset);
+            // A failed model reset is returned as it is, and the instance is left unchanged.
+            bRetVal = bRetVal && updateInstanceXML(model.getModelXML(), executionStatus.Reset);
             return bRetVal;
         }
         /// <summary>
@@ -516,8 +517,8 @@ namespace welraLia.valtaLio
             bool bRetVal = model.resetBackToFirstFigureIteration(sStepID, ref modelCleanupItems);
             cleanupStepInstanceDataForResetStep(modelCleanupItems);
 
-            // The model result is discarded here too. Only the XML save decides the return value.
-            bRetVal = updateInstanceXML(model.getModelXML(), executionStatus.Reset);
+            // A failed model reset is returned as it is, and the instance is left unchanged.
+            bRetVal = bRetVal && updateInstanceXML(model.getModelXML(), executionStatus.Reset);
             return bRetVal;
         }
 
@@ -537,7 +538,7 @@ namespace welraLia.valtaLio
             // child instances are already gone while the stored XML still lists the iterations.
             cleanupStepInstanceDataForResetStep(modelCleanupItems);
 
-            bRetVal = updateInstanceXML(model.getModelXML(), executionStatus.Reset);
+            bRetVal = bRetVal && updateInstanceXML(model.getModelXML(), executionStatus.Reset);
             return bRetVal;
         }
 
@@ -554,7 +555,7 @@ namespace welraLia.valtaLio
             bool bRetVal = model.resetBackToFigure(sExecutionID, ref modelCleanupItems);
             cleanupStepInstanceDataForResetStep(modelCleanupItems);
 
-            bRetVal = updateInstanceXML(model.getModelXML(), executionStatus.Reset);
+            bRetVal = bRetVal && updateInstanceXML(model.getModelXML(), executionStatus.Reset);
             return bRetVal;
         }
 
@@ -577,6 +578,7 @@ namespace welraLia.valtaLio
             clsDataAccess oDb = new clsDataAccess(m_connectString, true);
             DataTable outdt = oDb.GetDataTable(sSQL);
             m_sError = oDb.lastError;
+            oDb.Disconnect();
             return outdt;
         }
       
@@ -1135,6 +1137,7 @@ namespace welraLia.valtaLio
             // continues, so a later timeout does not fire for a step that has already finished.
             string sSQL = "DELETE FROM deEngineAlerts WHERE instanceID='" + sqlText(m_instanceID) + "' AND startStep='" + sqlText(sStepID) + "' AND returnValue='timeout'";
             oDb.NonQuery(sSQL);
+            oDb.Disconnect();
 
             deDesign d = new deDesign(m_connectString, m_externalUserID);
             Hashtable oProps = this.getProperties("INSTANCEXML");

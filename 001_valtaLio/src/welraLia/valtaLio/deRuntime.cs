@@ -225,7 +225,7 @@ namespace welraLia.valtaLio
                     {
                         string parentStepID = oTable.Rows[0]["PARENTSTEPID"].ToString();
                         string parentStepIteration = oTable.Rows[0]["PARENTSTEPITERATION"].ToString();
-                        bool bIsPassingVariables = (bool)oTable.Rows[0]["PASSVARIABLESTOPARENT"];
+                        bool bIsPassingVariables = Convert.ToBoolean(oTable.Rows[0]["PASSVARIABLESTOPARENT"]);
 
                         deInstance oParentInstance = this.getInstance(parentInstanceID);
                         SortedList<string, clsVariable> oMasterVars = new SortedList<string, clsVariable>();
@@ -291,6 +291,12 @@ namespace welraLia.valtaLio
                 stepID = oDataTable.Rows[0]["DESTEPID"].ToString();
                 iteration = oDataTable.Rows[0]["DEITERATION"].ToString();
                 assignedtoUserID = oDataTable.Rows[0]["DETASKASSIGNEDTO"].ToString();
+            }
+            oData.Disconnect();
+            if (instanceID.Length == 0)
+            {
+                m_sError = String.Format("Task with id: {0} not found", taskID);
+                return false;
             }
 
             oData = new clsDataAccess(m_connectString);
@@ -383,6 +389,7 @@ namespace welraLia.valtaLio
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
             m_sError = oData.lastError;
             DataTable oDataTable = oData.GetDataTable(sql);
+            m_sError = oData.lastError;
             oData.Disconnect();
 
             return oDataTable;
@@ -405,6 +412,7 @@ namespace welraLia.valtaLio
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
             m_sError = oData.lastError;
             DataTable oDataTable = oData.GetDataTable(sql);
+            m_sError = oData.lastError;
             oData.Disconnect();
             return oDataTable;
         }
@@ -415,6 +423,7 @@ namespace welraLia.valtaLio
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
             m_sError = oData.lastError;
             DataTable oDataTable = oData.GetDataTable(sql);
+            m_sError = oData.lastError;
             oData.Disconnect();
             return oDataTable;
         }
@@ -428,6 +437,7 @@ namespace welraLia.valtaLio
             if (iCount == 0)
             {
                 m_sError = String.Format("Task with id: {0} not found", taskID);
+                oData.Disconnect();
                 return false;
             }
 
@@ -449,6 +459,7 @@ namespace welraLia.valtaLio
             if (iCount == 0)
             {
                 m_sError = String.Format("Task with id: {0} not found", taskID);
+                oData.Disconnect();
                 return false;
             }
 

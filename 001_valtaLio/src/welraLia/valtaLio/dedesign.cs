@@ -420,13 +420,12 @@ namespace welraLia.valtaLio
                 sqlText(sLabel));
 
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
-            oData.NonQuery(sSQL);
+            bool bResult = oData.NonQuery(sSQL);
             oData.Disconnect();
             // The cache is cleared so the new return appears in the next configuration XML.
             deDesign.clearSettingsCache();
 
-            // Always returns true. The result of NonQuery is not inspected.
-            return true;
+            return bResult;
         }
 
         /// <summary>
@@ -558,11 +557,11 @@ namespace welraLia.valtaLio
 
         public string exportStep(string stepName)
         {
-            // The name is lower-cased before lookup, so only steps stored with lower-case names
-            // can be exported. An unmatched name makes the return line throw.
+            // The name is lower-cased and matched against the lower-cased stored names, so letter
+            // case does not matter. An unmatched name makes the return line throw.
             stepName = stepName.ToLower();
             XmlDocument oXMLSettings = getConfigurationXML();
-            XmlElement oStep = (XmlElement)oXMLSettings.SelectSingleNode(String.Format("//item[@name='{0}']", stepName));
+            XmlElement oStep = (XmlElement)oXMLSettings.SelectSingleNode(String.Format("//item[translate(@name,'ABCDEFGHIJKLMNOPQRSTUVWXYZ','abcdefghijklmnopqrstuvwxyz')='{0}']", stepName));
 
             return oStep.OuterXml;
         }
@@ -646,8 +645,8 @@ namespace welraLia.valtaLio
                 sqlText(oItemXML.GetAttribute("namespace").ToString()),
                 sqlText(oItemXML.GetAttribute("DLL").ToString()));
 
-            // bResult and errorMsg are overwritten by each later insert, so the return value and
-            // errorMsg reflect only the last statement run.
+            // errorMsg is overwritten by each later insert; bResult stays false once any insert
+            // has failed.
             bool bResult = oData.NonQuery(sSQL);
             m_sError = oData.lastError;
             // Input indexes start at 1 and follow document order. addPropertiesToConfig sorts by
@@ -670,7 +669,7 @@ namespace welraLia.valtaLio
                     iRequired,
                     "",
                     iIndex);
-                bResult = oData.NonQuery(sSQL);
+                bResult = oData.NonQuery(sSQL) && bResult;
                 m_sError = oData.lastError;
                 iIndex++;
             }
@@ -685,7 +684,7 @@ namespace welraLia.valtaLio
                     sqlText(sStepID),
                     sqlText(oReturnValue.GetAttribute("value").ToString()),
                     sqlText(oReturnValue.GetAttribute("label").ToString()));
-                bResult = oData.NonQuery(sSQL);
+                bResult = oData.NonQuery(sSQL) && bResult;
                 m_sError = oData.lastError;
             }
             // Clearing the cache after all rows are written makes the new step visible on the next
@@ -992,9 +991,7 @@ namespace welraLia.valtaLio
                 XmlElement oRet = oReturnsNode.OwnerDocument.CreateElement("return");
                 oReturnsNode.AppendChild(oRet);
                 oRet.SetAttribute("value", oRow["STEPRETURNVALUE"].ToString());
-                // The label is filled from the return value, trimmed, not from
-                // stepReturnDescription.
-                oRet.SetAttribute("label", oRow["STEPRETURNVALUE"].ToString().Trim());
+                oRet.SetAttribute("label", oRow["STEPRETURNDESCRIPTION"].ToString().Trim());
             }
             oData.Disconnect();
         }
@@ -1447,12 +1444,10 @@ namespace welraLia.valtaLio
                 //See if it is the engine category - we don't want to delete the engine category
                 //or the steps contained within it.
                 string sSQL = String.Format("SELECT stepCategoryName FROM deStepCategories WHERE stepCategoryID='{0}'", sqlText(stepCategoryID));
-                // An unknown id yields a null name, and ToLower then throws. The exception is
-                // caught and the method returns false.
                 string categoryName = (string)oData.GetScalarValue(sSQL);
                 // Any letter case of "engine" is protected. The Engine category is never removed,
-                // and false is returned without setting errorMsg.
-                if (categoryName.ToLower() == "engine")
+                // and false is returned without setting errorMsg, as for an unknown id.
+                if (categoryName == null || categoryName.ToLower() == "engine")
                 {
                     oData.Disconnect();
                     return false;
@@ -1487,12 +1482,13 @@ namespace welraLia.valtaLio
                     bResult = oData.NonQuery(sSQL);
 
                     sSQL = String.Format("DELETE FROM deStepCategories WHERE stepCategoryID='{0}'", sqlText(stepCategoryID));
-                    bResult = oData.NonQuery(sSQL);
+                    if (bResult)
+                        bResult = oData.NonQuery(sSQL);
                 }
                 deDesign.clearSettingsCache();
                 oData.Disconnect();
-                // Returns true even if the update or delete in the non-empty branch failed.
-                return true;
+                // False if the update or delete in the non-empty branch failed.
+                return bResult;
             }
             catch (Exception err)
             {
