@@ -219,6 +219,11 @@ namespace welraLia.taldaRo
                     oStartupVars = new Hashtable();
                 }
 
+                // Supplied names are matched without regard to case, as the variables are.
+                Hashtable oSuppliedVars = new Hashtable(StringComparer.InvariantCultureIgnoreCase);
+                foreach (DictionaryEntry item in oStartupVars) oSuppliedVars[item.Key] = item.Value;
+                oStartupVars = oSuppliedVars;
+
                 clsFigure oStartFigure = _oModel.getStartFigure();
 
                 _oModel.modelID = this._instanceID; //update process instance ID
@@ -460,9 +465,13 @@ namespace welraLia.taldaRo
             }
             catch(Exception ex)
             {
-                // Any failure is written to a fixed file and swallowed; the method still returns
-                // true and the status stays as it was, usually executing.
-                File.WriteAllText("c:\\temp\\welraLiaErrors.txt", ex.Message + Environment.NewLine + ex.StackTrace);
+                // Any failure ends the run in error and is written to a file in the temp folder;
+                // the method then returns false.
+                _oModel.status = executionStatus.error;
+
+                File.WriteAllText(Path.Combine(Path.GetTempPath(), "welraLiaErrors.txt"), ex.Message + Environment.NewLine + ex.StackTrace);
+
+                return false;
             }
 
             return true;
@@ -724,6 +733,8 @@ namespace welraLia.taldaRo
 
             stepState ret = stepState.notCompleted;
 
+            bool isWaiting = false;
+
             for (int i = 0; i < connCount; i++)
             {
                 //---process target figure connected to approporaite switch
@@ -781,12 +792,17 @@ namespace welraLia.taldaRo
                         
                         return ret;
                     }
+
+                    if (ret == stepState.wait)
+                    {
+                        isWaiting = true;
+                    }
                 }                
             }
 
-            // The state of the last branch that ran, or notCompleted if no connection matched; a
-            // wait in an earlier branch is not reported.
-            return ret;
+            // Wait if any branch waits, else the state of the last branch that ran, or
+            // notCompleted if no connection matched.
+            return isWaiting ? stepState.wait : ret;
         }
         
     }

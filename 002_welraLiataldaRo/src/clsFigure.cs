@@ -125,15 +125,19 @@ namespace welraLia.taldaRo
             XmlElement oProperty = (XmlElement)_oFigureNode.SelectSingleNode(string.Format("./properties/property[@name='{0}']", propName));
             if (oProperty == null)
             {
-                // A missing properties element leaves oProperties null and the append throws.
+                // A missing properties element is added first.
                 XmlElement oProperties = (XmlElement)_oFigureNode.SelectSingleNode("./properties");
+                if (oProperties == null)
+                {
+                    oProperties = _oFigureNode.OwnerDocument.CreateElement("properties");
+                    _oFigureNode.AppendChild(oProperties);
+                }
                 oProperty = _oFigureNode.OwnerDocument.CreateElement("property");
                 oProperties.AppendChild(oProperty);
                 oProperty.SetAttribute("name", propName);
             }
-            // The value is parsed as XML markup, so text with a bare ampersand or angle bracket
-            // throws, while getProperty returns only the inner text.
-            oProperty.InnerXml = propValue;
+            // The value is stored as text, as getProperty reads it.
+            oProperty.InnerText = propValue;
         }
 
         public bool hasExecutionIteration()

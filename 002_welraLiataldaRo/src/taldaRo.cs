@@ -240,13 +240,13 @@ namespace welraLia.taldaRo
             if (connType == connectionType.ORACLE)
             {
                 DateTime testDate = DateTime.Parse(dateStr);
-                string convertedStr = testDate.ToString("yyyy-M-dd hh:mm:ss");
+                string convertedStr = testDate.ToString("yyyy-M-dd HH:mm:ss");
                 return (String.Format("to_date('{0}', 'YYYY-MM-DD HH24:MI:SS')", convertedStr));
             }
             if (connType == connectionType.MYSQL)
             {
                 DateTime testDate = DateTime.Parse(dateStr);
-                string convertedStr = testDate.ToString("yyyy-M-dd hh:mm:ss");
+                string convertedStr = testDate.ToString("yyyy-M-dd HH:mm:ss");
                 return (String.Format("'{0}'", convertedStr));
             }
 
@@ -408,7 +408,7 @@ namespace welraLia.taldaRo
                         val = val.Replace(oobDictionaryEntry.Key.ToString(), oobDictionaryEntry.Value.ToString());
 
                 if (Regex.IsMatch(str, @"variable." + oVar.name, RegexOptions.IgnoreCase))
-                    str = Regex.Replace(str, @"variable." + oVar.name, val, RegexOptions.IgnoreCase);
+                    str = Regex.Replace(str, @"variable." + oVar.name, val.Replace("$", "$$"), RegexOptions.IgnoreCase);
             }
 
             return (str);
@@ -585,14 +585,15 @@ namespace welraLia.taldaRo
 
             XmlNode oMessages = this._oIteration.SelectSingleNode("./messages");
             XmlElement oExec = (XmlElement)this._oIteration.SelectSingleNode(String.Format("./messages/message[@key='{0}']", msgKey));
+            string sIndex = (oMessages.ChildNodes.Count + 1).ToString();
             if (oExec == null)
                 oExec = this._ownerDoc.CreateElement("message");
-            else oExec.RemoveAll();
+            else { sIndex = oExec.GetAttribute("index"); oExec.RemoveAll(); }
 
             XmlCDataSection oCDATA = this._ownerDoc.CreateCDataSection(msgValue);
             oExec.AppendChild(oCDATA);
             oExec.SetAttribute("key", msgKey);
-            oExec.SetAttribute("index", (oMessages.ChildNodes.Count + 1).ToString());
+            oExec.SetAttribute("index", sIndex);
 
             oMessages.AppendChild(oExec);
         }

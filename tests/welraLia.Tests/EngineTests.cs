@@ -78,8 +78,9 @@ namespace welraLia.Tests
         {
             Hashtable oStart = new Hashtable();
             oStart["amount"] = "12";
+            oStart["NOTE"] = "hi";
             clsEngine oEngine = run(oStart,
-                figure("s", "start", "variables:amount:Number|total:Number"),
+                figure("s", "start", "variables:amount:Number|total:Number|note:String"),
                 figure("a", "step", "returnValue:yes", "set:total=variable.amount"),
                 figure("b", "step"), figure("c", "step"), figure("d", "step"), figure("e", "step"),
                 link("s", "a"), link("a", "b", "yes"), link("a", "c", "no"),
@@ -88,6 +89,14 @@ namespace welraLia.Tests
             Assert.Equal("finish", oEngine.getStatus);
             Assert.Equal(new[] { 1, 1, 0, 1, 0 }, new[] { "a", "b", "c", "d", "e" }.Select(f => runs(oEngine, f)));
             Assert.Equal("12", oEngine.getUIModel().getMasterVariables()["TOTAL"].varValue);
+            Assert.Equal("hi", oEngine.getUIModel().getMasterVariables()["note"].varValue);
+        }
+
+        [Fact]
+        public void aFailingPlugInEndsTheStartRunInError()
+        {
+            clsEngine oEngine = run(null, figure("s", "start"), figure("a", "step", "set:total"), link("s", "a"));
+            Assert.Equal("error", oEngine.getStatus);
         }
 
         [Fact]
@@ -132,10 +141,33 @@ namespace welraLia.Tests
         [Fact]
         public void aWaitInAnEarlierBranchKeepsTheRunSleeping()
         {
-            clsEngine oEngine = run(null, figure("s", "start"), figure("x", "step"), figure("w", "step", "state:wait"), figure("y", "step"),
-                link("s", "x"), link("x", "w"), link("x", "y"));
+            string[] aModel = { figure("s", "start"), figure("x", "step"), figure("w", "step", "state:wait"), figure("y", "step"),
+                link("s", "x"), link("x", "w"), link("x", "y") };
+            clsEngine oEngine = run(null, aModel);
             Assert.Equal("sleeping", oEngine.getStatus);
             Assert.Equal("w", oEngine.getUIModel().getWaitStepNames());
+
+            clsEngine oFresh = new clsEngine("<process>" + string.Concat(aModel) + "</process>", testConfig(), "i1");
+            Assert.Equal(stepState.wait, oFresh.processFigure(oFresh.getUIModel().getFigure("x"), null, new SortedList<string, clsVariable>()));
+        }
+
+        [Fact]
+        public void figurePropertyIsStoredAsTextEvenWithoutAPropertiesElement()
+        {
+            XmlDocument oDoc = new XmlDocument();
+            oDoc.LoadXml("<process><figure id='f' type='step'/></process>");
+            clsFigure oFigure = new clsFigure((XmlElement)oDoc.DocumentElement.FirstChild);
+            oFigure.setProperty("note", "a & <b>");
+            Assert.Equal("a & <b>", oFigure.getProperty("note"));
+        }
+
+        [Fact]
+        public void afternoonDateForMySqlAndOracle()
+        {
+            clsEngineContext oMySql = new clsEngineContext("i1", null, null, null, null, null, "Provider=MySqlClient;Server=x", default(executionMode));
+            Assert.Equal("'2026-12-14 17:09:00'", oMySql.getDateForDB("2026-12-14 17:09:00"));
+            clsEngineContext oOracle = new clsEngineContext("i1", null, null, null, null, null, "Provider=OraOLEDB.Oracle;Data Source=x", default(executionMode));
+            Assert.Equal("to_date('2026-12-14 17:09:00', 'YYYY-MM-DD HH24:MI:SS')", oOracle.getDateForDB("2026-12-14 17:09:00"));
         }
 
         [Fact]
