@@ -7,11 +7,12 @@ using Xunit;
 
 namespace welraLia.Tests
 {
-    /// <summary>Handler the bus loads by reflection: marks the event executed, echoing parameter "cn" as its message.</summary>
+    /// <summary>Handler the bus loads by reflection: marks the event executed, echoing parameter "cn" as its message, or throws for cn "fail".</summary>
     public class clsTestEventHandler : deIEventHandler
     {
         public void execute(deEventContext oContext)
         {
+            if ((string)oContext.getEventParameters()["cn"] == "fail") throw new System.InvalidOperationException("handler failed");
             oContext.markEventProcessed(deEventServiceBus.eventStatus.executed, "cn=" + oContext.getEventParameters()["cn"]);
         }
     }
@@ -40,10 +41,15 @@ namespace welraLia.Tests
             string sDone = string.Format("eventID='{0}' AND eventStatus='executed'", sEventID);
             for (int i = 0; i < 50 && wf.count("deEventPublisher", sDone) == 0; i++, System.Threading.Thread.Sleep(50)) oBus.runEventEngine();
             Assert.Equal(1, wf.count("deEventPublisher", sDone + " AND errors='cn=4711' AND eventProcessedDateTime IS NOT NULL"));
+
+            Assert.True(oBus.publishEvent(sEventDefID, "tests", new Hashtable { { "cn", "fail" } }, deEventServiceBus.eventPriority.high));
+            string sFailedID = wf.rows(oBus.getEventsByStatus(deEventServiceBus.eventStatus.published), "EVENTDEFID", sEventDefID)[0]["EVENTID"].ToString();
+            oBus.processEvent(sFailedID);
+            Assert.Equal(1, wf.count("deEventPublisher", string.Format("eventID='{0}' AND eventStatus='error' AND errors='handler failed'", sFailedID)));
             Assert.True(oBus.removeEventSubscriber(aSubscribers[0]["EVENTSUBID"].ToString()));
             Assert.True(oBus.removeEventHandler(sHandlerID));
             Assert.True(oBus.removeEventDefinition(sEventDefID));
-            wf.delete("deEventPublisher", "eventID", sEventID);
+            wf.delete("deEventPublisher", "eventID", sEventID, sFailedID);
         }
 
         // clsDataAccess record helpers and transactions, on deXLinks rows of a made-up instance id

@@ -245,6 +245,22 @@ namespace welraLia.Tests
         }
 
         [Fact]
+        public void stepExecutionTimesForADefinitionKeepEachStepWhenInstancesTookOtherBranches()
+        {
+            // The task t1 goes on to a when completed and to b when rejected, so a and b are both the third run of their instance.
+            string sBranches = string.Concat(new[] { "a", "b" }.Select(s => EngineTests.figure(s, "task", "taskName:" + s, "assignedTo:variable.initiatorID")));
+            deDefinition oDef = newDef(wf.taskDef(1).Replace("</process>", sBranches + EngineTests.link("t1", "a", "completed") + EngineTests.link("t1", "b", "rejected") + "</process>"));
+            foreach (string sAction in new[] { "completed", "rejected" })
+            {
+                deInstance oInstance = atFirstTask(1, oDef);
+                Assert.True(oRuntime.completeTask(openTasks(oInstance)[0]["DETASKID"].ToString(), sAction, ""));
+                Assert.True(runUntil(oInstance, () => openTasks(oInstance).Any(r => r["DESTEPID"].ToString() != "t1")));
+            }
+
+            Assert.Equal(new[] { "a", "b", "start", "t1" }, new deBusinessIntelligence(testDb.connectString).getStepExecutionTimesForDefinition(oDef.defID).Values.Select(s => s.label).OrderBy(s => s));
+        }
+
+        [Fact]
         public void mostAndLeastCommonPathNameAnInstanceOfEachPath()
         {
             deDefinition oDef = newDef(1);

@@ -143,7 +143,10 @@ namespace welraLia.valtaLio {
                 if (oFigureDic.ContainsKey(sKey))
                 {
                     clsStatItem oStat = new clsStatItem((long)double.Parse(oFigureDic[sKey + "-Low"].ToString()), (long)double.Parse(oFigureDic[sKey + "-High"].ToString()), double.Parse(oFigureDic[sKey + "-AvgTime"].ToString()), sKey, (int)oFigureDic[sKey + "-Pos"]);
-                    oReturn[oStat.pos] = oStat;
+                    // Instances that took other branches can run other figures under the same execution id.
+                    int iPos = oStat.pos;
+                    while (oReturn.ContainsKey(iPos)) iPos++;
+                    oReturn[iPos] = oStat;
                 }
             }
             return oReturn;
@@ -362,11 +365,11 @@ namespace welraLia.valtaLio {
             SortedList<int, XmlElement> oReturn = new SortedList<int, XmlElement>();
             deDataAccess.clsDataAccess oDA = new deDataAccess.clsDataAccess(m_connectString, true);
             DataTable dtInstance = oDA.GetDataTable(string.Format("SELECT instanceXML FROM deInstances WHERE instanceID='{0}'", modGlobal.sqlValue(sInstanceID)));
+            oDA.Disconnect();
             Hashtable oDic = new Hashtable();
             string sInstance = "";
             sInstance = dtInstance.Rows[0]["instanceXML"].ToString();
 
-            oDA.Disconnect();
             //Get the history.
             XmlDocument oDoc = new XmlDocument();
             oDoc.LoadXml(sInstance);

@@ -155,10 +155,8 @@ namespace welraLia.valtaLio
         {
             clsDataAccess oDataAccess;
             oDataAccess = new clsDataAccess(m_connectString, true);
-            // The UPDATE ... FROM form joins each definition to its snapshots on defID, and both
-            // filters must match, so a snapshot saved under another definition never overwrites
-            // this one; updatedOn is set by the database clock here rather than by
-            // modGlobal.getDateForDB.
+            // The snapshot is looked up by both defID and snapshotID, so a snapshot saved under
+            // another definition never overwrites this one; updatedOn is set by the database clock.
             bool updated;
             // MySQL has no UPDATE ... FROM; it joins the two tables in the UPDATE itself.
             if (m_oConnType == connectionType.MySQL)
@@ -170,8 +168,8 @@ namespace welraLia.valtaLio
             }
             else
             {
-                string updateDefinitionSql = @"UPDATE deDefinitions SET deDefinitions.defXML=deDefinitionSnapshots.defXML, deDefinitions.updatedOn = GETDATE() FROM deDefinitionSnapshots WHERE deDefinitions.defID = deDefinitionSnapshots.defID AND deDefinitions.defID='{0}' AND deDefinitionSnapshots.snapshotID='{1}'";
-                updated = oDataAccess.NonQuery(string.Format(updateDefinitionSql, sqlValue(m_defID), sqlValue(snapshotID)));
+                string updateDefinitionSql = @"UPDATE deDefinitions SET defXML=(SELECT defXML FROM deDefinitionSnapshots WHERE defID='{0}' AND snapshotID='{1}'), updatedOn = {2} WHERE defID='{0}' AND EXISTS (SELECT snapshotID FROM deDefinitionSnapshots WHERE defID='{0}' AND snapshotID='{1}')";
+                updated = oDataAccess.NonQuery(string.Format(updateDefinitionSql, sqlValue(m_defID), sqlValue(snapshotID), modGlobal.getDateForDB(m_oConnType)));
             }
             oDataAccess.Disconnect();
             return updated;
@@ -359,8 +357,8 @@ namespace welraLia.valtaLio
         }
         public bool updateDefinition(string defXML)
         {
+            clsDataAccess oDataAccess = null;
             try{                
-                clsDataAccess oDataAccess;
                 oDataAccess = new clsDataAccess(m_connectString, true);
                 // Any exception, including one from opening the connection, is turned into a false
                 // result with the message kept in m_sError.
@@ -368,6 +366,7 @@ namespace welraLia.valtaLio
                 oDataAccess.Disconnect();
                 return lSuccess;
             }catch(Exception ex){
+                if (oDataAccess != null) oDataAccess.Disconnect();
                 m_sError = ex.Message + " " + ex.StackTrace;
                 return false;
             }
@@ -378,8 +377,8 @@ namespace welraLia.valtaLio
         }
         public deDefinition copyDefinition(string defName, string sNewDefID)
         {
+            clsDataAccess oDataAccess = null;
             try{
-                clsDataAccess oDataAccess;
                 string sSQL;
                 bool lSuccess;
                 string sCreateDate;
@@ -432,6 +431,7 @@ namespace welraLia.valtaLio
             }catch(Exception ex){
                 // Error text includes the stack trace; the method reports failure by returning
                 // null, not by throwing.
+                if (oDataAccess != null) oDataAccess.Disconnect();
                 m_sError = ex.Message + " " + ex.StackTrace;
                 return null;
             }
@@ -479,13 +479,13 @@ namespace welraLia.valtaLio
             // place.
             string sSQL = String.Format("SELECT instanceID FROM deInstances WHERE defID='{0}'", sqlValue(m_defID));
             DataTable oDT = oDataAccess.GetDataTable(sSQL);
+            oDataAccess.Disconnect();
 
             deRuntime oRuntime = new deRuntime(m_connectString, m_externalUserID);
             foreach (DataRow oRow in oDT.Rows)
             {
                 oRuntime.removeInstance(oRow[0].ToString());
             }
-            oDataAccess.Disconnect();
         }
         public deInstance createInstance(string instanceName, string sInstanceID)
         {
@@ -543,9 +543,8 @@ namespace welraLia.valtaLio
 
         public bool updateProperties(Hashtable oProps)
         {
-            // The check uses upper-case keys, but a caller's "updatedOn" in another case is not
-            // matched, so a second entry is added.
-            if(!oProps.ContainsKey("UPDATEDON")){
+            // A caller's updatedOn, in any case, is kept; otherwise the current date is set.
+            if(!oProps.Keys.Cast<object>().Any(k => k.ToString().ToUpper() == "UPDATEDON")){
                 oProps["updatedOn"] = modGlobal.getDateForDB(m_oConnType);
             }
 

@@ -226,6 +226,7 @@ namespace welraLia.valtaLio
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
             string sSQL = "";
             int iCount;
+            bool bRes = true;
 
             // Each pair of event and handler is linked at most once. An existing link is skipped
             // instead of being inserted again. IDs repeated within one call are checked one at a
@@ -238,13 +239,17 @@ namespace welraLia.valtaLio
                 {
                     sSQL = string.Format("INSERT INTO deEventSubscribers(eventSubID, eventDefID, eventHandlerID, createdDateTime) VALUES('{0}', '{1}', '{2}', {3})", 
                         System.Guid.NewGuid().ToString(), sqlText(eventDefID), sqlText(eventHandlerDefID), modGlobal.getDateForDB(m_oConnType));
-                    oData.NonQuery(sSQL);
+                    if (!oData.NonQuery(sSQL))
+                    {
+                        m_sError = "Error adding the subscriber: " + oData.lastError;
+                        bRes = false;
+                    }
                 }
             }
 
             oData.Disconnect();
 
-            return true;
+            return bRes;
         }
 
         public bool publishEvent(string eventDefID, string eventSource, Hashtable oEventParms, eventPriority iEventPriority)
@@ -358,7 +363,22 @@ namespace welraLia.valtaLio
                             // takes one deEventContext.
                             MethodInfo method = oType.GetMethod("execute");
                             object[] aInputParams = new object[] { oContext };
-                            method.Invoke(oObj, aInputParams);                          
+                            if (method == null)
+                            {
+                                oContext.markEventProcessed(eventStatus.error, "Event handler has no execute method");
+                                break;
+                            }
+                            try
+                            {
+                                method.Invoke(oObj, aInputParams);
+                            }
+                            catch (Exception ex)
+                            {
+                                // A handler that throws marks the event as error, and the later
+                                // handlers are skipped as below.
+                                oContext.markEventProcessed(eventStatus.error, (ex.InnerException ?? ex).Message);
+                                break;
+                            }
                         }
                         else
                         {

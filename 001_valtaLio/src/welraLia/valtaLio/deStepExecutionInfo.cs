@@ -10,6 +10,7 @@ namespace welraLia.valtaLio
     public class deStepExecutionInfo
     {
         deInstance m_oInstance;
+        XmlElement m_oStepNode;
         XmlElement m_oExecIterNode;
         string m_stepID = "";
         int m_iterationNumber = -1;
@@ -24,8 +25,8 @@ namespace welraLia.valtaLio
             Hashtable oHashTable=oInstance.getProperties(new string[]{"instanceXML"});
             string xml = oHashTable["INSTANCEXML"].ToString();
             m_oXmlDoc.LoadXml(xml);
-            XmlElement stepNode = (XmlElement)m_oXmlDoc.SelectSingleNode(string.Format("//figure[@id='{0}']", stepID));
-            m_oExecIterNode = (XmlElement) stepNode.SelectSingleNode(string.Format("./execution[@iteration='{0}']",iterationNumber));
+            m_oStepNode = (XmlElement)m_oXmlDoc.SelectSingleNode(string.Format("//figure[@id='{0}']", stepID));
+            m_oExecIterNode = (XmlElement) m_oStepNode.SelectSingleNode(string.Format("./execution[@iteration='{0}']",iterationNumber));
         }
 
         public int iterationCount
@@ -44,7 +45,7 @@ namespace welraLia.valtaLio
         {
             get
             {
-                return m_oExecIterNode.ParentNode.Attributes["name"].Value.ToString();
+                return m_oStepNode.Attributes["name"].Value.ToString();
             }
         }
 
@@ -52,7 +53,7 @@ namespace welraLia.valtaLio
         {
             get
             {
-                return m_oExecIterNode.ParentNode.Attributes["type"].Value.ToString(); 
+                return m_oStepNode.Attributes["type"].Value.ToString(); 
             }
         }
 
