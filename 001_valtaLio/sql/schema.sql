@@ -5,8 +5,7 @@
 -- Types: ids are VARCHAR (never CHAR(36), which MySql.Data reads as Guid); columns that
 -- can receive .NET DateTime text are VARCHAR; flags read as bool are TINYINT(1);
 -- XML is LONGTEXT. The server needs lower_case_table_names=1 and a sql_mode without
--- STRICT_TRANS_TABLES (see start-db.sh). No double-quoted strings here: sql_mode MSSQL
--- implies ANSI_QUOTES.
+-- STRICT_TRANS_TABLES (see start-db.sh).
 
 CREATE TABLE IF NOT EXISTS deDefinitions (
   defID VARCHAR(64) NOT NULL PRIMARY KEY,

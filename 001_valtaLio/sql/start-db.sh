@@ -29,8 +29,7 @@ if ! answers; then
         mkdir -p "$DB_DIR/data"
     fi
     # lower_case_table_names=1: the code writes both cnData and cnDATA.
-    # sql_mode MSSQL: clsDataAccess.insertRecord writes [field] names; no STRICT_TRANS_TABLES,
-    # which would refuse text that does not fit a column.
+    # sql_mode without STRICT_TRANS_TABLES, which would refuse text that does not fit a column.
     cat > "$CNF" <<EOF
 [mysqld]
 user=$(id -un)
@@ -42,7 +41,7 @@ port=$PORT
 bind-address=127.0.0.1
 skip-name-resolve
 lower_case_table_names=1
-sql_mode=MSSQL,NO_ENGINE_SUBSTITUTION
+sql_mode=NO_ENGINE_SUBSTITUTION
 character-set-server=utf8mb4
 collation-server=utf8mb4_general_ci
 EOF

@@ -12,6 +12,9 @@ namespace ChangeNoticeTracking
 {
     public partial class NewCN : System.Web.UI.Page
     {
+        //one new cn number at a time, so that two users submitting together do not read the same maximum
+        private static readonly object m_cnNumberLock = new object();
+
         protected void Page_Load(object sender, EventArgs e)
         {
             if (!IsPostBack)
@@ -64,15 +67,21 @@ namespace ChangeNoticeTracking
                 lblStatus.Text = "Enter a valid change notice description!";
                 return;
             }
-            //we need to create a new cn, firstly a new cn number
-            long cnNumber = getNextCNNumber();
+            long cnNumber;
             //connect to the db            
             clsDataAccess db = new clsDataAccess(clsConfig.appConnectString);
             //format query            
             string sqlQuery = "INSERT INTO cnData VALUES('{0}', '{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}')";
-            sqlQuery = String.Format(sqlQuery, Guid.NewGuid().ToString(), cnNumber, txtName.Text.Replace("'", "''"), txtDesc.Text.Replace("'", "''"), "Submitted", DateTime.Now, clsConfig.workflowUserID, DateTime.Now, clsConfig.workflowUserID);
-            //exectue query
-            if (db.NonQuery(sqlQuery))
+            bool bCreated;
+            lock (m_cnNumberLock)
+            {
+                //we need to create a new cn, firstly a new cn number
+                cnNumber = getNextCNNumber();
+                sqlQuery = String.Format(sqlQuery, Guid.NewGuid().ToString(), cnNumber, txtName.Text.Replace("'", "''"), txtDesc.Text.Replace("'", "''"), "Submitted", DateTime.Now, clsConfig.workflowUserID, DateTime.Now, clsConfig.workflowUserID);
+                //exectue query
+                bCreated = db.NonQuery(sqlQuery);
+            }
+            if (bCreated)
             {
                 //all, has gone well, clear the form
                 txtName.Text = ""; txtDesc.Text = "";

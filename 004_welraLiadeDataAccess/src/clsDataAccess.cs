@@ -195,7 +195,7 @@ namespace welraLia.deDataAccess
         /// <returns></returns>
         public Boolean Connect(string ConnectionString)
         {
-            if (ConnectionString.ToLower().Contains("provider"))
+            if (ConnectionString.ToLower().Contains("provider") || ConnectionString.ToLower().Contains("attachdbfilename"))
                 m_connType = getConnectionType(ref ConnectionString);
 
             try
@@ -648,7 +648,7 @@ namespace welraLia.deDataAccess
             oSqlComm.CommandType = CommandType.Text;
             try
             {
-                dr = oSqlComm.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
+                dr = oSqlComm.ExecuteReader();
             }
             catch (Exception e)
             {
@@ -673,7 +673,7 @@ namespace welraLia.deDataAccess
             oSqlComm.CommandText = SPName;
             try
             {
-                dr = oSqlComm.ExecuteReader(System.Data.CommandBehavior.CloseConnection);
+                dr = oSqlComm.ExecuteReader();
             }
             catch (Exception e)
             {
@@ -1022,7 +1022,7 @@ namespace welraLia.deDataAccess
             }
             if (sWhereFieldList.EndsWith(","))
                 sWhereFieldList = sWhereFieldList.Remove(sWhereFieldList.Length - 1, 1);
-            string[] whereFields = sWhereFieldList.Split(',');
+            string[] whereFields = sWhereFieldList.Split(',').Select(w => w.Trim()).ToArray();
 
             string sql = string.Format("SELECT COUNT(*) FROM {0} WHERE ",tableName);
             List<KeyValuePair<string, object>> whereParms = new List<KeyValuePair<string, object>>();
@@ -1156,7 +1156,7 @@ namespace welraLia.deDataAccess
 
             foreach (DictionaryEntry oEntry in oFields)
             {
-                fieldList = fieldList + string.Format("[{0}],", oEntry.Key);
+                fieldList = fieldList + string.Format(m_connType == connectionType.mySQLClient ? "`{0}`," : "[{0}],", oEntry.Key);
                 string pName = "@p" + parms.Count;
                 valueList = valueList + string.Format("{0},", parameterMarker(pName));
                 parms.Add(new KeyValuePair<string, object>(pName, oEntry.Value));
