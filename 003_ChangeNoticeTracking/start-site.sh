@@ -45,7 +45,7 @@ if [ ! -f "$DLL" ] || [ ! -f "$ENGINE/welraLia.engineService.exe" ] || [ -n "$(f
     stop engine fastcgi  # restarted below on the new build
 fi
 
-# Each starts without the step settings that dedesign.getConfigurationXML caches for an hour
+# Each starts without the step settings that deDesign.getConfigurationXML caches for an hour
 # in the parent folder of its assemblies, so steps seeded since then are seen.
 if ! alive engine; then
     rm -f "$ENGINE/../welraLiaSettings.xml"
