@@ -372,9 +372,9 @@ namespace welraLia.taldaRo
 
                             if (oVarsDic.ContainsKey(startVarName))
                             {
-                                clsVariable oVar1 = oVarsDic[startVarName];
+                                clsVariable oStartVar = oVarsDic[startVarName];
                                 
-                                oVar.varValue = oVar1.varValue; //copy variable from startup
+                                oVar.varValue = oStartVar.varValue; //copy variable from startup
                             }
                         }
                     }
@@ -417,7 +417,7 @@ namespace welraLia.taldaRo
                 }
 
 
-                stepState _oStepState = stepState.notCompleted;
+                stepState oStepState = stepState.notCompleted;
 
 
                 // Read again because the expansion above may have added connections out of the
@@ -439,10 +439,10 @@ namespace welraLia.taldaRo
                     clsFigure oTargetFigure = oCurrentConnection.getTargetFigure();
 
                     //---process connections
-                    _oStepState = processFigure(oTargetFigure, oCurrentConnection, oVarsDic, null);
+                    oStepState = processFigure(oTargetFigure, oCurrentConnection, oVarsDic, null);
 
                     // Stops at the first error, and later connections are not run.
-                    if (_oStepState == stepState.error)
+                    if (oStepState == stepState.error)
                     {
                         break;
                     }
@@ -450,7 +450,7 @@ namespace welraLia.taldaRo
 
                 // As in processFromFigure, an error wins, and sleep versus finish is decided by
                 // whether any step in the whole model is still waiting, not by the last branch.
-                if (_oStepState == stepState.error)
+                if (oStepState == stepState.error)
                 {
                     _oModel.status = executionStatus.error;
                 }
@@ -486,14 +486,14 @@ namespace welraLia.taldaRo
         {            
             // Guard against expanding twice; the original and its clones are all flagged "yes"
             // below.
-            if (oCurrentFigure.getProperty("dynaBuilt").ToString() == "yes")
+            if (oCurrentFigure.getProperty("dynaBuilt") == "yes")
             {
                 return;
             }
            
             clsEngineContext oEngineContext = new clsEngineContext(this._instanceID, _oModel, null, oCurrentFigure, oCurrentConnection, oVarsDic, _oConfig.connectString, this.executionMode);
             
-            string dynamicKeys = oEngineContext.getProcessedProperty("dynamicKeys").ToString();
+            string dynamicKeys = oEngineContext.getProcessedProperty("dynamicKeys");
 
             string[] aDynamicKeys = dynamicKeys.Split(',');
 
@@ -686,7 +686,7 @@ namespace welraLia.taldaRo
                 oIteration.addMessage("endDateTime", DateTime.Now.ToString());
             }
 
-            string logMessage = oEngineContext.getProcessedProperty("logMessage").ToString();
+            string logMessage = oEngineContext.getProcessedProperty("logMessage");
 
             if (logMessage.Trim().Length > 0)
             {

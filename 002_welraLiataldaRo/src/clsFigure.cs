@@ -30,8 +30,8 @@ namespace welraLia.taldaRo
         }
         public bool removeIteration(clsExecutionIteration oIteration)
         {
-            string exp1 = string.Format("./execution[@id='{0}']", oIteration.id());
-            XmlElement executionNode = _oFigureNode.SelectSingleNode(exp1) as XmlElement;
+            string sXPath = string.Format("./execution[@id='{0}']", oIteration.id());
+            XmlElement executionNode = _oFigureNode.SelectSingleNode(sXPath) as XmlElement;
             if (executionNode == null)
             {
                 return false;
@@ -48,7 +48,7 @@ namespace welraLia.taldaRo
                 // An empty string means no run is waiting.
                 return "";
             }
-            string exNo = executionNode.Attributes["iteration"].Value.ToString();
+            string exNo = executionNode.Attributes["iteration"].Value;
             
             return exNo;
         }
@@ -82,13 +82,13 @@ namespace welraLia.taldaRo
 
         public string id
         {
-            get { return _oFigureNode.GetAttribute("id").ToString(); }
+            get { return _oFigureNode.GetAttribute("id"); }
             set { _oFigureNode.SetAttribute("id", value); }
         }
 
         public Point location
         {
-            get { return clsUtil.getPoint(_oFigureNode.GetAttribute("x").ToString(), _oFigureNode.GetAttribute("y").ToString()); }
+            get { return clsUtil.getPoint(_oFigureNode.GetAttribute("x"), _oFigureNode.GetAttribute("y")); }
             set
             {
                 _oFigureNode.SetAttribute("x", value.X.ToString());
@@ -98,13 +98,13 @@ namespace welraLia.taldaRo
 
         public string name
         {
-            get { return _oFigureNode.GetAttribute("name").ToString(); }
+            get { return _oFigureNode.GetAttribute("name"); }
             set { _oFigureNode.SetAttribute("name", value); }
         }
 
         public string type
         {
-            get { return _oFigureNode.GetAttribute("type").ToString(); }
+            get { return _oFigureNode.GetAttribute("type"); }
             set { _oFigureNode.SetAttribute("type", value); }
         }
 
@@ -115,9 +115,9 @@ namespace welraLia.taldaRo
         }
 
         public clsExecutionIteration getIteration(int iterationNumber) {
-            XmlElement oIteratoinNode = (XmlElement) _oFigureNode.SelectSingleNode(string.Format("./execution[@iteration='{0}']", iterationNumber));
-            if (oIteratoinNode == null) { return null; }
-            return new clsExecutionIteration(oIteratoinNode);
+            XmlElement oIterationNode = (XmlElement) _oFigureNode.SelectSingleNode(string.Format("./execution[@iteration='{0}']", iterationNumber));
+            if (oIterationNode == null) { return null; }
+            return new clsExecutionIteration(oIterationNode);
         }
 
         public void setProperty(string propName, string propValue)
@@ -206,16 +206,16 @@ namespace welraLia.taldaRo
             for (int intIndex = 0; intIndex < xmlConnectionsCount; intIndex++)
             {
                 XmlElement xelConnection = xmlConnections[intIndex] as XmlElement;
-                clsConnection copnnectionObj = new clsConnection(xelConnection);
-                connectionList.Add(copnnectionObj);
+                clsConnection connectionObj = new clsConnection(xelConnection);
+                connectionList.Add(connectionObj);
             }
             return connectionList;
         }
         public clsConnection getExecutedConnection(clsFigure oTrgFigure)
         {
-            string expr0 = "//connection[@srcParentID='" + id + "' and @trgParentID='" + oTrgFigure.id + "']";
+            string sXPath = "//connection[@srcParentID='" + id + "' and @trgParentID='" + oTrgFigure.id + "']";
             // Only the first link from this step to the target in document order is returned.
-            XmlElement connectionNode = _oFigureNode.OwnerDocument.SelectSingleNode(expr0) as XmlElement;
+            XmlElement connectionNode = _oFigureNode.OwnerDocument.SelectSingleNode(sXPath) as XmlElement;
             if (connectionNode == null)
             {
                 return null;
@@ -232,15 +232,15 @@ namespace welraLia.taldaRo
             for (int intIndex = 0; intIndex < xmlConnectionsCount; intIndex++)
             {
                 XmlElement xelConnection = xmlConnections[intIndex] as XmlElement;
-                clsConnection copnnectionObj = new clsConnection(xelConnection);
+                clsConnection connectionObj = new clsConnection(xelConnection);
                 // Links are de-duplicated on label plus target id, so two links with the same
                 // label to the same step yield only the first in document order; the two strings
                 // are joined with no separator.
-                string exp1 = copnnectionObj.getLabel() + copnnectionObj.getTargetFigure().id;
-                if (!trgList.Contains(exp1))
+                string sLinkKey = connectionObj.getLabel() + connectionObj.getTargetFigure().id;
+                if (!trgList.Contains(sLinkKey))
                 {
-                    oConnectionList.Add(copnnectionObj);
-                    trgList.Add(exp1);
+                    oConnectionList.Add(connectionObj);
+                    trgList.Add(sLinkKey);
                 }
             }
             return oConnectionList;
@@ -284,13 +284,13 @@ namespace welraLia.taldaRo
 
         public string getProperty(string propertyName)
         {
-            string expr0 = string.Format("./properties/property[@name='{0}']", propertyName);
-            XmlElement propNode = _oFigureNode.SelectSingleNode(expr0) as XmlElement;
+            string sXPath = string.Format("./properties/property[@name='{0}']", propertyName);
+            XmlElement propNode = _oFigureNode.SelectSingleNode(sXPath) as XmlElement;
             if (propNode == null)
             {
                 return "";
             }
-            return propNode.InnerText.ToString();
+            return propNode.InnerText;
         }
 
         public bool hasProperty(string propertyName)
@@ -314,7 +314,7 @@ namespace welraLia.taldaRo
                 {
                     // A repeated property name keeps the last value; a non-element child such as a
                     // comment makes this foreach throw an InvalidCastException.
-                    properties[propertyNode.GetAttribute("name").ToString()] = propertyNode.InnerText.ToString();
+                    properties[propertyNode.GetAttribute("name")] = propertyNode.InnerText;
 
                 }
             }

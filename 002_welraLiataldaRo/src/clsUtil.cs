@@ -15,19 +15,7 @@ namespace welraLia.taldaRo
         /// </summary>
         public static Point getPoint(string x, string y)
         {
-            double db_x = Double.Parse(x);
-
-            db_x = System.Math.Round(db_x);
-
-            double db_y = Double.Parse(y);
-
-            db_y = System.Math.Round(db_y);
-
-            int i_x = (int)db_x;
-
-            int i_y = (int)db_y;
-                        
-            return new Point(i_x, i_y);
+            return new Point((int)System.Math.Round(Double.Parse(x)), (int)System.Math.Round(Double.Parse(y)));
 
         }
         

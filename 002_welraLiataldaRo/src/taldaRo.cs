@@ -396,16 +396,15 @@ namespace welraLia.taldaRo
                 return (str);
 
             IList<string> oVarKeys = this._oVarDic.Keys;
-            int key = oVarKeys.Count - 1;
 
-            for (int i = key; i > -1; i--)
+            for (int i = oVarKeys.Count - 1; i > -1; i--)
             {
                 clsVariable oVar = this._oVarDic[oVarKeys[i]];
                 string val = oVar.varValue.ToString();
 
                 if (oReplacements != null && oReplacements.Count > 0)
-                    foreach (DictionaryEntry oobDictionaryEntry in oReplacements)
-                        val = val.Replace(oobDictionaryEntry.Key.ToString(), oobDictionaryEntry.Value.ToString());
+                    foreach (DictionaryEntry oEntry in oReplacements)
+                        val = val.Replace(oEntry.Key.ToString(), oEntry.Value.ToString());
 
                 if (Regex.IsMatch(str, @"variable." + oVar.name, RegexOptions.IgnoreCase))
                     str = Regex.Replace(str, @"variable." + oVar.name, val.Replace("$", "$$"), RegexOptions.IgnoreCase);
@@ -466,9 +465,8 @@ namespace welraLia.taldaRo
 
             string sExpressionLC = sExpression.ToLower();
             IList<string> oVarKeys = oVars.Keys;
-            int key = oVarKeys.Count - 1;
 
-            for (int i = key; i > -1; i--)
+            for (int i = oVarKeys.Count - 1; i > -1; i--)
             {
                 clsVariable var = oVars[oVarKeys[i]];
                 if (!sExpressionLC.Contains(oVarKeys[i].ToLower())) continue;
@@ -545,9 +543,9 @@ namespace welraLia.taldaRo
 
         public clsExecutionIteration getNextExecutionIteration()
         {
-            int prevIteration = this.id() + 1;
+            int nextIteration = this.id() + 1;
 
-            XmlElement oNextIter = this._ownerDoc.SelectSingleNode(String.Format("//execution[@id='{0}']", prevIteration)) as XmlElement;
+            XmlElement oNextIter = this._ownerDoc.SelectSingleNode(String.Format("//execution[@id='{0}']", nextIteration)) as XmlElement;
             if (oNextIter == null) return (null);
 
             return (new clsExecutionIteration(oNextIter));
@@ -555,7 +553,7 @@ namespace welraLia.taldaRo
 
         public int id()
         {
-            return (int.Parse(this._oIteration.GetAttribute("id").ToString()));
+            return (int.Parse(this._oIteration.GetAttribute("id")));
         }
 
         public int iterationNumber()
@@ -565,7 +563,7 @@ namespace welraLia.taldaRo
 
         public string returnValue
         {
-            get { return (this._oIteration.GetAttribute("returnValue").ToString()); }
+            get { return (this._oIteration.GetAttribute("returnValue")); }
             set { this._oIteration.SetAttribute("returnValue", value); }
         }
 
