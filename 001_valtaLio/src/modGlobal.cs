@@ -161,16 +161,16 @@ public class modGlobal {
 
     public static XmlDocument getXML(string rootElementName, Hashtable oProps)
     {
-        XmlDocument _returnXML = new XmlDocument();
-        _returnXML.LoadXml(string.Format("<{0}></{0}>", rootElementName));
+        XmlDocument oReturnXML = new XmlDocument();
+        oReturnXML.LoadXml(string.Format("<{0}></{0}>", rootElementName));
 
         foreach (DictionaryEntry oEntry in oProps)
         {
-            XmlElement oE = _returnXML.CreateElement(oEntry.Key.ToString());
+            XmlElement oE = oReturnXML.CreateElement(oEntry.Key.ToString());
             oE.InnerText = oEntry.Value.ToString();
-            _returnXML.DocumentElement.AppendChild(oE);
+            oReturnXML.DocumentElement.AppendChild(oE);
         }
-        return _returnXML;
+        return oReturnXML;
     }
 
     public static Hashtable xmlToHashTable(string sXML) {
@@ -178,12 +178,12 @@ public class modGlobal {
             sXML = "<hashtable/>";
         }
         Hashtable oReturn = new Hashtable();
-        XmlDocument _xmlDoc = new XmlDocument();
-        _xmlDoc.LoadXml(sXML);
-        XmlNodeList _nodes = _xmlDoc.SelectNodes("//item");
-        foreach (XmlElement _n in _nodes)
+        XmlDocument oXmlDoc = new XmlDocument();
+        oXmlDoc.LoadXml(sXML);
+        XmlNodeList oNodes = oXmlDoc.SelectNodes("//item");
+        foreach (XmlElement oNode in oNodes)
         {
-            oReturn[_n.GetAttribute("key").ToString()] = _n.GetAttribute("value").ToString();
+            oReturn[oNode.GetAttribute("key")] = oNode.GetAttribute("value");
         }
         return oReturn;
     }
@@ -192,25 +192,25 @@ public class modGlobal {
         if (oDic.Count == 0) {
             return "<hashtable/>";
         }
-        XmlDocument _returnXML = new XmlDocument();
-        _returnXML.LoadXml("<hashtable/>");
+        XmlDocument oReturnXML = new XmlDocument();
+        oReturnXML.LoadXml("<hashtable/>");
         foreach (DictionaryEntry oEntry in oDic)
         {
-            XmlElement oE = _returnXML.CreateElement("item");
+            XmlElement oE = oReturnXML.CreateElement("item");
             oE.SetAttribute("key", oEntry.Key.ToString());
             oE.SetAttribute("value", oEntry.Value.ToString());
-            _returnXML.DocumentElement.AppendChild(oE);
+            oReturnXML.DocumentElement.AppendChild(oE);
         }
-        return _returnXML.OuterXml;
+        return oReturnXML.OuterXml;
     }
     public static Hashtable getStartupVariables(string sXML) {
         Hashtable oReturn = new Hashtable();
-        XmlDocument _xmlDoc = new XmlDocument();
-        _xmlDoc.LoadXml(sXML);
-        XmlElement _transitionNode = _xmlDoc.SelectSingleNode("//figure[@type='start']/properties/property[@name='variables']") as XmlElement;
-        if (_transitionNode != null)
+        XmlDocument oXmlDoc = new XmlDocument();
+        oXmlDoc.LoadXml(sXML);
+        XmlElement oVariablesNode = oXmlDoc.SelectSingleNode("//figure[@type='start']/properties/property[@name='variables']") as XmlElement;
+        if (oVariablesNode != null)
         {
-            string sText = _transitionNode.InnerText;
+            string sText = oVariablesNode.InnerText;
             string[] sVariables = sText.Split('|');
             foreach (string sVariable in sVariables)
             {
@@ -304,7 +304,6 @@ public class modGlobal {
     }
 
     public static bool updateProperties(string connectString, string id, string idName, string tableName, Hashtable oProps, ref string sError) {
-        connectionType oCType = getConnectionType(connectString);
         try {
             if (oProps.Count == 0) {
                 return false;
@@ -331,9 +330,9 @@ public class modGlobal {
         }
     }
 
-    public static void removeSubWorkflowInstances(string sInstanceID, string m_connectString)
+    public static void removeSubWorkflowInstances(string sInstanceID, string connectString)
     {
-        clsDataAccess oDA = new clsDataAccess(m_connectString, true);
+        clsDataAccess oDA = new clsDataAccess(connectString, true);
         string sSQL = string.Format("SELECT instanceID FROM deInstances WHERE parentInstanceID='{0}'", sqlValue(sInstanceID));
         DataTable dt = oDA.GetDataTable(sSQL);
         Hashtable oInstanceIDs = new Hashtable();
@@ -346,14 +345,14 @@ public class modGlobal {
             return;
         }
         //Remove the instances.
-        oDA.Connect(m_connectString);
+        oDA.Connect(connectString);
         foreach (DictionaryEntry oE in oInstanceIDs)
         {
             //Delete from the instances table.
             oDA.NonQuery(string.Format("DELETE FROM deInstances WHERE instanceID='{0}'", sqlValue(oE.Key.ToString())));
             oDA.NonQuery(string.Format("DELETE FROM deEngineAlerts WHERE instanceID='{0}'", sqlValue(oE.Key.ToString())));
             oDA.NonQuery(string.Format("DELETE FROM deTasks WHERE deInstanceID='{0}'", sqlValue(oE.Key.ToString())));
-            removeSubWorkflowInstances(oE.Key.ToString(), m_connectString);
+            removeSubWorkflowInstances(oE.Key.ToString(), connectString);
         }
         oDA.Disconnect();
     }

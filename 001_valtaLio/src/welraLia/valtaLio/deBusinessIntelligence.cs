@@ -164,7 +164,7 @@ namespace welraLia.valtaLio {
             XmlNodeList oNodes = oDoc.SelectNodes(sPath);
             foreach (XmlElement oNode in oNodes)
             {
-                string sKey = oNode.ParentNode.Attributes["name"].Value.ToString();
+                string sKey = oNode.ParentNode.Attributes["name"].Value;
                 oFigureKeys[sKey] = "";
                 string sStartDateTime = getDateFromNode(oNode, "startDateTime");
                 string sEndDateTime = getDateFromNode(oNode, "endDateTime");
@@ -199,7 +199,7 @@ namespace welraLia.valtaLio {
                         oFigureDic[sKey + "-Low"] = dTime;
                         oFigureDic[sKey + "-High"] = dTime;
                         oFigureDic[sKey + "-AvgTime"] = dTime;
-                        oFigureDic[sKey + "-Pos"] = int.Parse(oNode.Attributes["id"].Value.ToString());
+                        oFigureDic[sKey + "-Pos"] = int.Parse(oNode.Attributes["id"].Value);
                     }
                 }
             }
@@ -233,7 +233,7 @@ namespace welraLia.valtaLio {
             DataTable dt = oDA.GetDataTable(string.Format("SELECT instanceID, instanceXML FROM deInstances WHERE defID='{0}'", modGlobal.sqlValue(sDefinitionID)));
             SortedDictionary<string, clsStatItem> oReturn = new SortedDictionary<string, clsStatItem>();
             Dictionary<string, int> oDic = new Dictionary<string, int>();
-            Hashtable oDic2 = new Hashtable();
+            Hashtable oPathInstanceIDs = new Hashtable();
             foreach (DataRow oRow in dt.Rows)
             {
                 string sInstanceID = oRow["INSTANCEID"].ToString();
@@ -246,36 +246,36 @@ namespace welraLia.valtaLio {
                 {
                     oDic[sPath] = 1;
                 }
-                oDic2[sPath] = sInstanceID;
+                oPathInstanceIDs[sPath] = sInstanceID;
             }
             oDA.Disconnect();
             //Determine the min and the max
             int iMax = 0;
             int iMin = 10000;
-            string minPathString = "";
-            string maxPathString = "";
+            string minPathInstanceID = "";
+            string maxPathInstanceID = "";
             foreach (KeyValuePair<string, int> p in oDic)
             {
                 //Determine the "high"
                 if (p.Value > iMax)
                 {
                     iMax = p.Value;
-                    maxPathString = oDic2[p.Key].ToString();
+                    maxPathInstanceID = oPathInstanceIDs[p.Key].ToString();
                 }
 
                 //Determine the "low"
                 if (p.Value < iMin)
                 {
                     iMin = p.Value;
-                    minPathString = oDic2[p.Key].ToString();
+                    minPathInstanceID = oPathInstanceIDs[p.Key].ToString();
                 }
             }
             if (iMin == 10000)
             {
                 iMin = 0;
             }
-            oReturn["MaxInstance"] = (new clsStatItem(0, iMax, 0, maxPathString));
-            oReturn["MinInstance"] = (new clsStatItem(iMin, 0, 0, minPathString));
+            oReturn["MaxInstance"] = (new clsStatItem(0, iMax, 0, maxPathInstanceID));
+            oReturn["MinInstance"] = (new clsStatItem(iMin, 0, 0, minPathInstanceID));
             return oReturn;
         }
 
@@ -303,7 +303,7 @@ namespace welraLia.valtaLio {
             XmlNodeList oIDs = oInstance.SelectNodes("//figure/execution[@id]");
             foreach (XmlElement oNode in oIDs)
             {
-                int execID = int.Parse(oNode.Attributes["id"].Value.ToString());
+                int execID = int.Parse(oNode.Attributes["id"].Value);
                 execIDs.Add(execID);
             }
             execIDs.Sort();
@@ -317,10 +317,10 @@ namespace welraLia.valtaLio {
                 {
                     foreach (XmlElement oNode in oMsgs)
                     {
-                        int iteration = int.Parse(oNode.ParentNode.ParentNode.Attributes["iteration"].Value.ToString());
-                        string stepType = oNode.ParentNode.ParentNode.ParentNode.Attributes["type"].Value.ToString();
-                        string stepName = oNode.ParentNode.ParentNode.ParentNode.Attributes["name"].Value.ToString();
-                        dt.Rows.Add(index, execID, iteration, stepType, stepName, oNode.Attributes["key"].Value.ToString(), oNode.InnerText);
+                        int iteration = int.Parse(oNode.ParentNode.ParentNode.Attributes["iteration"].Value);
+                        string stepType = oNode.ParentNode.ParentNode.ParentNode.Attributes["type"].Value;
+                        string stepName = oNode.ParentNode.ParentNode.ParentNode.Attributes["name"].Value;
+                        dt.Rows.Add(index, execID, iteration, stepType, stepName, oNode.Attributes["key"].Value, oNode.InnerText);
                         index++;
                     }
                 }
@@ -340,9 +340,9 @@ namespace welraLia.valtaLio {
             SortedList<int, string> oSorted = new SortedList<int, string>();
             foreach (XmlElement oNode in oNodes)
             {
-                int sID = int.Parse(oNode.Attributes["id"].Value.ToString());
-                string sFigureID = oNode.ParentNode.Attributes["id"].Value.ToString();
-                oSorted[sID] = sFigureID;
+                int iExecID = int.Parse(oNode.Attributes["id"].Value);
+                string sFigureID = oNode.ParentNode.Attributes["id"].Value;
+                oSorted[iExecID] = sFigureID;
             }
 
             //Built he list of ids in order!
@@ -367,23 +367,22 @@ namespace welraLia.valtaLio {
             DataTable dtInstance = oDA.GetDataTable(string.Format("SELECT instanceXML FROM deInstances WHERE instanceID='{0}'", modGlobal.sqlValue(sInstanceID)));
             oDA.Disconnect();
             Hashtable oDic = new Hashtable();
-            string sInstance = "";
-            sInstance = dtInstance.Rows[0]["instanceXML"].ToString();
+            string sInstance = dtInstance.Rows[0]["instanceXML"].ToString();
 
             //Get the history.
             XmlDocument oDoc = new XmlDocument();
             oDoc.LoadXml(sInstance);
             XmlNodeList oNodes = oDoc.SelectNodes("//execution[@id]");
-            int iFlag = 0;
+            bool bMasterVarsRead = false;
             foreach (XmlElement oNode in oNodes)
             {
                 if (oNode.ParentNode.Name == "figure")
                 {
                     //figure.
-                    int figureID = int.Parse(oNode.Attributes["id"].Value);
+                    int execID = int.Parse(oNode.Attributes["id"].Value);
                     oNode.SetAttribute("figureType", oNode.ParentNode.Attributes["type"].Value);
-                    oReturn[figureID] = oNode;
-                    if (iFlag == 0)
+                    oReturn[execID] = oNode;
+                    if (!bMasterVarsRead)
                     {
                         //Pull off the master variables.
                         XmlNodeList oMasterVars = oNode.SelectNodes("//masterVariables/variable");
@@ -391,7 +390,7 @@ namespace welraLia.valtaLio {
                         {
                             oVarsDic[oMVar.GetAttribute("name")] = "";
                         }
-                        iFlag = 1;
+                        bMasterVarsRead = true;
                     }
                 }
             }

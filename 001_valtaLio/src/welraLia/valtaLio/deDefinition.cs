@@ -65,13 +65,12 @@ namespace welraLia.valtaLio
             // LIKE is used instead of '=', so '%' or '_' in the name are read as patterns and may
             // match other snapshot names. The check covers only snapshots of this definition.
             string checkIfSnapshotNameExistsSQL = string.Format("SELECT COUNT(snapshotID) FROM deDefinitionSnapshots WHERE defID='{0}' AND snapshotName LIKE '{1}'", sqlValue(m_defID), sqlValue(snapshotName));
-            clsDataAccess oDataAccessForCheck;
-            oDataAccessForCheck = new clsDataAccess(m_connectString, true);
+            clsDataAccess oDataAccessForCheck = new clsDataAccess(m_connectString, true);
             // The count is parsed from its text form, as copyDefinition does, since MySQL gives a
             // long where SQL Server gives an int.
-            int isSnapshotNameExists = int.Parse(oDataAccessForCheck.GetScalarValue(checkIfSnapshotNameExistsSQL).ToString());
+            int nExists = int.Parse(oDataAccessForCheck.GetScalarValue(checkIfSnapshotNameExistsSQL).ToString());
             oDataAccessForCheck.Disconnect();            
-            return (isSnapshotNameExists > 0);
+            return (nExists > 0);
         }
 
         public DataTable getSnapshotData(string snapshotID, params string[] oFields)
@@ -88,8 +87,7 @@ namespace welraLia.valtaLio
                 // callers must pass column names only.
                 sInfoSQL = String.Format("SELECT {0} FROM deDefinitionSnapshots WHERE snapshotID='{1}'", String.Join(",", oFields), sqlValue(snapshotID));
             }
-            clsDataAccess oDataAccess;
-            oDataAccess = new clsDataAccess(m_connectString, true);
+            clsDataAccess oDataAccess = new clsDataAccess(m_connectString, true);
             DataTable dsData = oDataAccess.GetDataTable(sInfoSQL);
             oDataAccess.Disconnect();
 
@@ -99,8 +97,7 @@ namespace welraLia.valtaLio
         public DataTable getListOfSnapshots()
         {
             string sInfoSQL = String.Format("SELECT snapshotName, snapshotID, updatedOn FROM deDefinitionSnapshots WHERE defID='{0}' ORDER BY updatedOn DESC", sqlValue(m_defID));
-            clsDataAccess oDataAccess;
-            oDataAccess = new clsDataAccess(m_connectString, true);
+            clsDataAccess oDataAccess = new clsDataAccess(m_connectString, true);
             DataTable dsData = oDataAccess.GetDataTable(sInfoSQL);
             oDataAccess.Disconnect();
 
@@ -115,28 +112,25 @@ namespace welraLia.valtaLio
                 return false;
             }
 
-            Guid sGuid = Guid.NewGuid();
-            string snapshotID = sGuid.ToString();
+            string snapshotID = Guid.NewGuid().ToString();
             // The same date expression fills both createdOn and updatedOn, so a new snapshot
             // starts with equal timestamps and sorts by creation time in getListOfSnapshots.
             string sCreateDate = modGlobal.getDateForDB(m_oConnType);            
             // The row is copied with INSERT ... SELECT from deDefinitions, so the snapshot holds
             // the stored defXML, not any unsaved edits. If defID matches no row, nothing is
             // inserted.
-            string sInsertInstanceSQL = String.Format("INSERT INTO deDefinitionSnapshots (defID, snapshotID, snapshotName, defXML, createdBy, createdOn, updatedOn) SELECT defID, '{0}', '{1}', defXML, '{2}', {3}, {4} FROM deDefinitions WHERE defID='{5}'",
+            string sInsertSnapshotSQL = String.Format("INSERT INTO deDefinitionSnapshots (defID, snapshotID, snapshotName, defXML, createdBy, createdOn, updatedOn) SELECT defID, '{0}', '{1}', defXML, '{2}', {3}, {4} FROM deDefinitions WHERE defID='{5}'",
                 snapshotID, sqlValue(snapshotName), sqlValue(m_userID), sCreateDate, sCreateDate, sqlValue(m_defID));
 
-            clsDataAccess oDataAccess;
-            oDataAccess = new clsDataAccess(m_connectString, true);
-            bool saved = oDataAccess.NonQuery(sInsertInstanceSQL);
+            clsDataAccess oDataAccess = new clsDataAccess(m_connectString, true);
+            bool saved = oDataAccess.NonQuery(sInsertSnapshotSQL);
             oDataAccess.Disconnect();
             return saved;
         }
 
         public bool removeSnapshot(string snapshotID)
         {
-            clsDataAccess oDataAccess;
-            oDataAccess = new clsDataAccess(m_connectString, true);
+            clsDataAccess oDataAccess = new clsDataAccess(m_connectString, true);
             bool deleted = oDataAccess.NonQuery(String.Format("DELETE FROM deDefinitionSnapshots WHERE defID='{0}' AND snapshotID='{1}'", sqlValue(m_defID), sqlValue(snapshotID)));
             oDataAccess.Disconnect();
             return deleted;
@@ -144,8 +138,7 @@ namespace welraLia.valtaLio
 
         public bool removeAllSnapshots()
         {
-            clsDataAccess oDataAccess;
-            oDataAccess = new clsDataAccess(m_connectString, true);
+            clsDataAccess oDataAccess = new clsDataAccess(m_connectString, true);
             bool deleted = oDataAccess.NonQuery(String.Format("DELETE FROM deDefinitionSnapshots WHERE defID='{0}'", sqlValue(m_defID)));
             oDataAccess.Disconnect();
             return deleted;
@@ -153,8 +146,7 @@ namespace welraLia.valtaLio
 
         public bool restoreSnapshot(string snapshotID)
         {
-            clsDataAccess oDataAccess;
-            oDataAccess = new clsDataAccess(m_connectString, true);
+            clsDataAccess oDataAccess = new clsDataAccess(m_connectString, true);
             // The snapshot is looked up by both defID and snapshotID, so a snapshot saved under
             // another definition never overwrites this one; updatedOn is set by the database clock.
             bool updated;
@@ -403,8 +395,7 @@ namespace welraLia.valtaLio
                     // as is.
                     if (string.IsNullOrWhiteSpace(sNewDefID))
                     {
-                        Guid sGuid = Guid.NewGuid();
-                        sNewDefID = sGuid.ToString();
+                        sNewDefID = Guid.NewGuid().ToString();
                     }
                     sCreateDate = modGlobal.getDateForDB(m_connectString);
                     // The copy restarts at version 1 and takes the source's defXML straight from
@@ -471,8 +462,7 @@ namespace welraLia.valtaLio
         }
         public void removeAllInstances()
         {
-            clsDataAccess oDataAccess;
-            oDataAccess = new clsDataAccess(m_connectString, true);
+            clsDataAccess oDataAccess = new clsDataAccess(m_connectString, true);
 
             // IDs are read first and each instance is removed through deRuntime one at a time, so
             // any cleanup done there is not bypassed; an exception part-way leaves the rest in
@@ -494,8 +484,7 @@ namespace welraLia.valtaLio
             instanceName = instanceName.Trim();
             if (string.IsNullOrWhiteSpace(instanceName))
             {
-                Hashtable oProps;
-                oProps = getProperties();
+                Hashtable oProps = getProperties();
                 instanceName = oProps["DEFNAME"].ToString();
             }
 
@@ -504,9 +493,7 @@ namespace welraLia.valtaLio
                 sInstanceID = Guid.NewGuid().ToString();
             }
 
-            clsDataAccess oDataAccess;
-
-            oDataAccess = new clsDataAccess(m_connectString, true);
+            clsDataAccess oDataAccess = new clsDataAccess(m_connectString, true);
             string sCreateDate;            
 
             try
@@ -548,20 +535,13 @@ namespace welraLia.valtaLio
                 oProps["updatedOn"] = modGlobal.getDateForDB(m_oConnType);
             }
 
-            bool lSuccess;
-            lSuccess = modGlobal.updateProperties(m_connectString, m_defID, "defID", "deDefinitions", oProps, ref m_sError);
+            bool lSuccess = modGlobal.updateProperties(m_connectString, m_defID, "defID", "deDefinitions", oProps, ref m_sError);
             return lSuccess;
         }
 
         public System.Xml.XmlDocument toXML()
         {
-            Hashtable oProps;
-            XmlDocument doc;
-
-            oProps = this.getProperties();
-            doc = modGlobal.getXML("deDefinition", oProps);
-
-            return doc;
+            return modGlobal.getXML("deDefinition", this.getProperties());
         }
         public string errorMsg{
             get { return m_sError; }

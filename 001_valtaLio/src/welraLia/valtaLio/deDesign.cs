@@ -107,7 +107,7 @@ namespace welraLia.valtaLio
             {
                 // The name is placed inside a single-quoted XPath literal below. A name containing
                 // an apostrophe makes the XPath expression invalid.
-                string sRefDTName = oRefDataTypeNode.GetAttribute("name").ToString();
+                string sRefDTName = oRefDataTypeNode.GetAttribute("name");
                 XmlElement oDBDTNode = oDBDoc.SelectSingleNode(String.Format("//propertyTypes/propertyType[@name='{0}']",sRefDTName)) as XmlElement;
                 if( oDBDTNode == null )
                 {
@@ -126,9 +126,9 @@ namespace welraLia.valtaLio
                         {
                             oDataTypeDiffs.Rows.Add(new object[] { sRefDTName, sRefDTPropName, "", "", "data type property does not exist" });
                         }
-                        else if (oRefAttr.Value.ToString() != oDBAttribute.Value.ToString())
+                        else if (oRefAttr.Value != oDBAttribute.Value)
                         {
-                            oDataTypeDiffs.Rows.Add(new object[] { sRefDTName, sRefDTPropName, oDBAttribute.Value.ToString(), oRefAttr.Value.ToString(), "data type property does not match" });
+                            oDataTypeDiffs.Rows.Add(new object[] { sRefDTName, sRefDTPropName, oDBAttribute.Value, oRefAttr.Value, "data type property does not match" });
                         }
                     }
                 }
@@ -138,7 +138,7 @@ namespace welraLia.valtaLio
             XmlNodeList oRefSteps = oRefDocument.SelectNodes("//item");
             foreach (XmlElement oRefStep in oRefSteps) 
             {
-                string sRefStepName = oRefStep.GetAttribute("name").ToString();
+                string sRefStepName = oRefStep.GetAttribute("name");
                 //find the step in the database
                 XmlElement oDBStepNode = oDBDoc.SelectSingleNode(String.Format("//item[@name='{0}']", sRefStepName)) as XmlElement;
                 if (oDBStepNode == null)
@@ -154,8 +154,8 @@ namespace welraLia.valtaLio
                     // when the property is missing.
                     foreach (XmlElement oRefProperty in oRefProperties) 
                     {
-                        string sRefPropName = oRefProperty.GetAttribute("name").ToString();
-                        string sRefPropDataType = oRefProperty.GetAttribute("dataType").ToString();
+                        string sRefPropName = oRefProperty.GetAttribute("name");
+                        string sRefPropDataType = oRefProperty.GetAttribute("dataType");
                         
                         XmlElement oDBProperty = oDBStepNode.SelectSingleNode(String.Format("./properties/property[@name='{0}']", sRefPropName)) as XmlElement;
                         if (oDBProperty == null)
@@ -169,7 +169,7 @@ namespace welraLia.valtaLio
                     // Returns are matched on their value attribute only; labels are not compared.
                     foreach (XmlElement oRefReturn in oRefReturns) 
                     {
-                        string sRefRetValue = oRefReturn.GetAttribute("value").ToString();
+                        string sRefRetValue = oRefReturn.GetAttribute("value");
 
                         XmlElement oDBReturn = oDBStepNode.SelectSingleNode(String.Format("./returns/return[@value='{0}']", sRefRetValue)) as XmlElement;
                         if (oDBReturn == null)
@@ -241,14 +241,14 @@ namespace welraLia.valtaLio
                         {
                             // The parent of the matched ColumnName is that column's schema row.
                             // Its sibling elements hold the properties compared below.
-                            XmlElement oColDropBack = oDBCol.ParentNode as XmlElement;
+                            XmlElement oDBColRow = oDBCol.ParentNode as XmlElement;
                             XmlNodeList oColProps = oRefCol.ChildNodes;
                             // Every child of the reference column is compared, ColumnName
                             // included. Property values are compared as raw text.
                             foreach (XmlElement oColProp in oColProps)
                             {
                                 string sPropertyName = oColProp.LocalName;
-                                XmlElement oDBPropNode = oColDropBack.SelectSingleNode(String.Format("./{0}", sPropertyName)) as XmlElement;
+                                XmlElement oDBPropNode = oDBColRow.SelectSingleNode(String.Format("./{0}", sPropertyName)) as XmlElement;
                                 if (oDBPropNode == null)
                                 {
                                     oDBDiffs.Rows.Add(new object[] { sTableName, sColName, sPropertyName, "", "", String.Format("Column property {0} does not exist", sPropertyName) });
@@ -309,8 +309,8 @@ namespace welraLia.valtaLio
         /// </summary>
         public XmlDocument getDBSchema()
         {
-            XmlDocument odoc = new XmlDocument();
-            odoc.LoadXml("<tables/>");
+            XmlDocument oDoc = new XmlDocument();
+            oDoc.LoadXml("<tables/>");
             // we have to loop through the opened data reader columns to get their datatype and
             // if it is something other than string, it should be saved to the xml document
             OleDbConnection oConnection = new OleDbConnection(m_connectString);
@@ -324,11 +324,10 @@ namespace welraLia.valtaLio
             
             foreach (DataRow dr in tables.Rows)
             {
-                // Column 2 of the OLE DB Tables rowset is TABLE_NAME.
-                XmlElement oTable = getTableSchema(dr[2].ToString());
-                odoc.DocumentElement.AppendChild(odoc.ImportNode(oTable, true));
+                XmlElement oTable = getTableSchema(dr["TABLE_NAME"].ToString());
+                oDoc.DocumentElement.AppendChild(oDoc.ImportNode(oTable, true));
             }
-            return odoc;
+            return oDoc;
         }
 
         /// <summary>
@@ -367,13 +366,13 @@ namespace welraLia.valtaLio
 
             oConnection.Close();
 
-            XmlDocument odoc = new XmlDocument();
-            odoc.LoadXml(sb.ToString());
+            XmlDocument oDoc = new XmlDocument();
+            oDoc.LoadXml(sb.ToString());
             // The document root is a generated wrapper, so only its inner rows are kept.
-            string sResults = odoc.DocumentElement.InnerXml;
+            string sResults = oDoc.DocumentElement.InnerXml;
 
             // Creating an element from the table name throws if the name is not a valid XML name.
-            XmlElement oTable = odoc.CreateElement(tableName);
+            XmlElement oTable = oDoc.CreateElement(tableName);
             oTable.InnerXml = sResults;
 
             return oTable;
@@ -408,8 +407,8 @@ namespace welraLia.valtaLio
         {
             // A missing attribute yields an empty string from GetAttribute, not null, so the
             // insert still runs with empty values.
-            string sValue = oRetNode.GetAttribute("value").ToString();
-            string sLabel = oRetNode.GetAttribute("label").ToString();
+            string sValue = oRetNode.GetAttribute("value");
+            string sLabel = oRetNode.GetAttribute("label");
 
             // A new GUID is generated for every call. Calling this twice with the same value adds
             // a second return row for the step.
@@ -437,8 +436,8 @@ namespace welraLia.valtaLio
         /// <returns></returns>
         public bool addProperty(string stepID, XmlElement oPropNode)
         {
-            string sName = oPropNode.GetAttribute("name").ToString();
-            string sDatatype = oPropNode.GetAttribute("dataType").ToString();
+            string sName = oPropNode.GetAttribute("name");
+            string sDatatype = oPropNode.GetAttribute("dataType");
             int iPropRequired = 0;
             // Only "true", in any letter case, marks the property as required; anything else,
             // including a missing attribute, stores 0.
@@ -459,7 +458,7 @@ namespace welraLia.valtaLio
                 System.Guid.NewGuid().ToString(),
                 sqlText(stepID),
                 sqlText(sName),
-                sqlText(oPropNode.GetAttribute("label").ToString()),
+                sqlText(oPropNode.GetAttribute("label")),
                 sqlText(sDatatypeID),
                 iPropRequired,
                 "");
@@ -507,9 +506,9 @@ namespace welraLia.valtaLio
             // Only the first propertyType element in the document is imported. A document without
             // one throws a NullReferenceException.
             XmlElement oProp = (XmlElement)oPropXML.SelectSingleNode("//propertyType");
-            string sName = oProp.GetAttribute("name").ToString();
-            string sNamespace = oProp.GetAttribute("namespace").ToString();
-            string sDLL = oProp.GetAttribute("DLL").ToString();
+            string sName = oProp.GetAttribute("name");
+            string sNamespace = oProp.GetAttribute("namespace");
+            string sDLL = oProp.GetAttribute("DLL");
 
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
             string sSQLCount = String.Format("SELECT COUNT(dataTypeID) FROM deStepDataTypes WHERE dataTypeName='{0}'", sqlText(sName));
@@ -600,7 +599,7 @@ namespace welraLia.valtaLio
             int iDupes;
             foreach (XmlElement oElement in oElements)
             {
-                string sDataType = oElement.GetAttribute("dataType").ToString();
+                string sDataType = oElement.GetAttribute("dataType");
                 sSQLCount = String.Format("SELECT COUNT(dataTypeID) FROM deStepDataTypes WHERE dataTypeName='{0}'", sqlText(sDataType));
                 iDupes = int.Parse(oData.GetScalarValue(sSQLCount).ToString());
                 if(iDupes == 0)
@@ -619,7 +618,7 @@ namespace welraLia.valtaLio
 
             // Only the first item element is imported. Its name must be unique in deStepDefs.
             XmlElement oItemXML = (XmlElement)oPropXML.SelectSingleNode("//item");
-            string sName = oItemXML.GetAttribute("name").ToString();
+            string sName = oItemXML.GetAttribute("name");
             //Make sure it doesn't already exists
             sSQLCount = String.Format("SELECT COUNT(stepID) FROM deStepDefs WHERE stepName='{0}'", sqlText(sName));
             iDupes = int.Parse(oData.GetScalarValue(sSQLCount).ToString());
@@ -639,11 +638,11 @@ namespace welraLia.valtaLio
             String sSQL = String.Format("INSERT INTO deStepDefs (stepID,stepName,stepDescription,stepIndex,stepCategory,stepNamespace,stepDLLPath) VALUES('{0}','{1}','{2}',{3},'{4}','{5}','{6}')",
                 sqlText(sStepID),
                 sqlText(sName),
-                sqlText(oItemXML.GetAttribute("label").ToString()),
+                sqlText(oItemXML.GetAttribute("label")),
                 0,
                 sCategoryID,
-                sqlText(oItemXML.GetAttribute("namespace").ToString()),
-                sqlText(oItemXML.GetAttribute("DLL").ToString()));
+                sqlText(oItemXML.GetAttribute("namespace")),
+                sqlText(oItemXML.GetAttribute("DLL")));
 
             // errorMsg is overwritten by each later insert; bResult stays false once any insert
             // has failed.
@@ -654,17 +653,17 @@ namespace welraLia.valtaLio
             int iIndex = 1;
             foreach (XmlElement oElement in oElements)
             {
-                sSQL = String.Format("SELECT dataTypeID FROM deStepDataTypes WHERE dataTypeName='{0}'", sqlText(oElement.GetAttribute("dataType").ToString()));
+                sSQL = String.Format("SELECT dataTypeID FROM deStepDataTypes WHERE dataTypeName='{0}'", sqlText(oElement.GetAttribute("dataType")));
                 string sDataType = oData.GetScalarValue(sSQL).ToString();
                 // Here only the exact lower-case "true" marks the property as required, unlike
                 // addProperty, which ignores case.
-                int iRequired = (oElement.GetAttribute("required").ToString() == "true" ? 1 : 0);
+                int iRequired = (oElement.GetAttribute("required") == "true" ? 1 : 0);
 
                 sSQL = String.Format("INSERT INTO deStepInputs(stepInputID,stepID,stepInputName,stepInputDescription,stepInputDataType,stepInputRequired,stepInputCategory, stepInputIndex) VALUES('{0}','{1}','{2}','{3}','{4}','{5}','{6}',{7})",
                     System.Guid.NewGuid().ToString(),
                     sqlText(sStepID),
-                    sqlText(oElement.GetAttribute("name").ToString()),
-                    sqlText(oElement.GetAttribute("label").ToString()),
+                    sqlText(oElement.GetAttribute("name")),
+                    sqlText(oElement.GetAttribute("label")),
                     sqlText(sDataType),
                     iRequired,
                     "",
@@ -682,8 +681,8 @@ namespace welraLia.valtaLio
                 sSQL = String.Format("INSERT INTO deStepReturns(stepReturnID,stepID,stepReturnValue,stepReturnDescription) VALUES('{0}','{1}','{2}','{3}')",
                     System.Guid.NewGuid().ToString(),
                     sqlText(sStepID),
-                    sqlText(oReturnValue.GetAttribute("value").ToString()),
-                    sqlText(oReturnValue.GetAttribute("label").ToString()));
+                    sqlText(oReturnValue.GetAttribute("value")),
+                    sqlText(oReturnValue.GetAttribute("label")));
                 bResult = oData.NonQuery(sSQL) && bResult;
                 m_sError = oData.lastError;
             }
@@ -707,13 +706,13 @@ namespace welraLia.valtaLio
             DataTable oUsersData = oData.GetDataTable("SELECT deUserID FROM deUsers ORDER BY deExternalUserFullName");
             m_sError = oData.lastError;
 
-            string suserID;
+            string sUserID;
             foreach (DataRow oRow in oUsersData.Rows)
             {
-                suserID = oRow["DEUSERID"].ToString();
+                sUserID = oRow["DEUSERID"].ToString();
                 // Each deUser is built with its own id. Whatever loading it does happens once per
                 // user.
-                oUsers[suserID] = new deUser(m_connectString, suserID);
+                oUsers[sUserID] = new deUser(m_connectString, sUserID);
             }
             oData.Disconnect();
             return oUsers;
@@ -1387,8 +1386,8 @@ namespace welraLia.valtaLio
                 clsDataAccess oData = new clsDataAccess(m_connectString, true);
                 // The 'start' step is left out of the list. Keys are step names, so if two steps
                 // share a name, the later row overwrites the earlier one.
-                DataTable oDr = oData.GetDataTable(String.Format("SELECT stepID, stepName FROM deStepDefs WHERE stepCategory='{0}' AND stepName <> 'start' ORDER BY stepName", sqlText(categoryID)));
-                foreach (DataRow oRow in oDr.Rows)
+                DataTable oSteps = oData.GetDataTable(String.Format("SELECT stepID, stepName FROM deStepDefs WHERE stepCategory='{0}' AND stepName <> 'start' ORDER BY stepName", sqlText(categoryID)));
+                foreach (DataRow oRow in oSteps.Rows)
                 {
                     oList[oRow["STEPNAME"].ToString()] = oRow["STEPID"].ToString();
                 }
@@ -1414,8 +1413,8 @@ namespace welraLia.valtaLio
             {
                 clsDataAccess oData = new clsDataAccess(m_connectString, true);
                 // Same as getStepsForCategory, but across all categories.
-                DataTable oDr = oData.GetDataTable("SELECT stepID, stepName FROM deStepDefs WHERE stepName <> 'start' ORDER BY stepName");
-                foreach (DataRow oRow in oDr.Rows)
+                DataTable oSteps = oData.GetDataTable("SELECT stepID, stepName FROM deStepDefs WHERE stepName <> 'start' ORDER BY stepName");
+                foreach (DataRow oRow in oSteps.Rows)
                 {
                     oList[oRow["STEPNAME"].ToString()] = oRow["STEPID"].ToString();
                 }

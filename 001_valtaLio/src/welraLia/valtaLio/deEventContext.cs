@@ -92,14 +92,14 @@ namespace welraLia.valtaLio {
         /// <returns></returns>
         public Hashtable getEventParameters()
         {
-            Hashtable oHasht = new Hashtable();
+            Hashtable oEventParms = new Hashtable();
             Hashtable eventProperties = getProperties();
             if (eventProperties.ContainsKey("EVENTPARMS"))
             {
                 string xmlEventParms = eventProperties["EVENTPARMS"].ToString();
-                oHasht = modGlobal.xmlToHashTable(xmlEventParms);
+                oEventParms = modGlobal.xmlToHashTable(xmlEventParms);
             }
-            return oHasht;
+            return oEventParms;
         }
 
         /// <summary>

@@ -20,7 +20,7 @@ namespace welraLia.valtaLio
             m_connectString = databaseConnectString;
             m_externalUserID = externalUserID;
             // The connection type decides how text is escaped in sqlText and which top-one query
-            // runJEventEngine uses.
+            // runEventEngine uses.
             m_oConnType=modGlobal.getConnectionType(m_connectString);
 
             // Resolves the external user to an internal user ID, creating the user if needed.
@@ -58,19 +58,17 @@ namespace welraLia.valtaLio
                 return false;
             }
 
-            string sEventDefID;
-            System.Guid oGuid = System.Guid.NewGuid();
-            sEventDefID = oGuid.ToString();
+            string sEventDefID = System.Guid.NewGuid().ToString();
             sSQL = string.Format("INSERT INTO deEventDefinitions(eventDefID, eventName, eventCategory, createDateTime) VALUES('{0}', '{1}', '{2}',{3})", sEventDefID, sqlText(eventName), sqlText(eventCategory), modGlobal.getDateForDB(m_oConnType));
-            bool oRes= oData.NonQuery(sSQL);
-            if (!oRes)
+            bool bRes= oData.NonQuery(sSQL);
+            if (!bRes)
             {
                 m_sError = "Error creating the event definition: " + oData.lastError;
             }
 
             oData.Disconnect();
 
-            return oRes;
+            return bRes;
         }
 
         public DataTable getEventsByStatus(eventStatus oStatus)
@@ -91,15 +89,15 @@ namespace welraLia.valtaLio
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
 
             string sSQL = string.Format("DELETE FROM deEventDefinitions WHERE eventDefID='{0}'", sqlText(eventDefID));
-            bool oRes=oData.NonQuery(sSQL);
-            if (!oRes)
+            bool bRes=oData.NonQuery(sSQL);
+            if (!bRes)
             {
                 m_sError = "Error removing the event definition: " + oData.lastError;
             }
 
             oData.Disconnect();
 
-            return oRes;
+            return bRes;
         }
 
         public bool removeEventHandler(string eventHandlerDefID)
@@ -107,15 +105,15 @@ namespace welraLia.valtaLio
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
 
             string sSQL = string.Format("DELETE FROM deEventHandlerDefinitions WHERE eventHandlerDefID='{0}'", sqlText(eventHandlerDefID));
-            bool oRes=oData.NonQuery(sSQL);
-            if (!oRes)
+            bool bRes=oData.NonQuery(sSQL);
+            if (!bRes)
             {
                 m_sError = "Error removing the event handler: " + oData.lastError;
             }
 
             oData.Disconnect();
 
-            return oRes;
+            return bRes;
         }
 
         public DataTable getEventDefintionCategories()
@@ -188,15 +186,15 @@ namespace welraLia.valtaLio
             string sSQL = string.Format("INSERT INTO deEventHandlerDefinitions(eventHandlerDefID, eventHandlerDefName, dllNameSpace, dllPath, createdDateTime) VALUES('{0}', '{1}', '{2}', '{3}', {4})",
                 System.Guid.NewGuid().ToString(), sqlText(eventHandlerDefName), sqlText(dllNameSpace), sqlText(dllPath), modGlobal.getDateForDB(m_oConnType));
 
-            bool oRes= oData.NonQuery(sSQL);
-            if (!oRes)
+            bool bRes= oData.NonQuery(sSQL);
+            if (!bRes)
             {
                 m_sError = "Error adding the subscriber: " + oData.lastError;
             }
 
             oData.Disconnect();
 
-            return oRes;
+            return bRes;
         }
 
         public bool removeEventSubscriber(string eventSubscriberID)
@@ -204,15 +202,15 @@ namespace welraLia.valtaLio
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
 
             string sSQL = string.Format("DELETE FROM deEventSubscribers WHERE eventSubID='{0}'", sqlText(eventSubscriberID));
-            bool oRes=oData.NonQuery(sSQL);
-            if (!oRes)
+            bool bRes=oData.NonQuery(sSQL);
+            if (!bRes)
             {
                 m_sError = "Error removing the subscriber: " + oData.lastError;
             }
 
             oData.Disconnect();
 
-            return oRes;
+            return bRes;
         }
 
         public bool addEventSubscribers(string eventDefID, params string[]eventHandlerDefIDs)
@@ -353,7 +351,7 @@ namespace welraLia.valtaLio
                         // dllNameSpace must hold the full type name, namespace included. GetType
                         // returns null when no type matches, and that case goes to the else
                         // branch.
-                        Type oType = (Type)oAssembly.GetType(sDLLNamespace);
+                        Type oType = oAssembly.GetType(sDLLNamespace);
 
                         if (oType!=null)
                         {

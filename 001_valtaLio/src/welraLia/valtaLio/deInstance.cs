@@ -193,18 +193,18 @@ namespace welraLia.valtaLio
 
                 // APPENDING INSTANCE ID + INITIATOR ID SINCE THE START STEP VARIABLES DONT DEFINE THIS OBJECT PROPERTIES
                 Hashtable startProps = startStep.getProperties();
-                string aa = startProps.ContainsKey("variables") ? startProps["variables"].ToString() : string.Empty;
+                string sVariables = startProps.ContainsKey("variables") ? startProps["variables"].ToString() : string.Empty;
                 // instanceID and initiatorID are appended because execute() always injects them,
                 // even though the start step does not declare them. If no variables are declared,
                 // the list starts with "|", and the blank entry is skipped below.
-                aa = aa + "|instanceID:String|initiatorID:String";
+                sVariables = sVariables + "|instanceID:String|initiatorID:String";
                 
                 // make sure we seperate by pipes
                 builder.StartTable();
                 // Each entry is expected in the form name:type. An entry without a colon makes [1]
                 // throw.
-                string[] nm = aa.Split('|');
-                foreach (string s in nm)
+                string[] aVariables = sVariables.Split('|');
+                foreach (string s in aVariables)
                 {
                     if (!string.IsNullOrWhiteSpace(s))
                     {
@@ -223,7 +223,7 @@ namespace welraLia.valtaLio
                 foreach (var kvp in notExecutedSteps)
                 {
                     builder.StartTable();
-                    clsFigure notExecStep = model.getFigure(kvp.Key.ToString());
+                    clsFigure notExecStep = model.getFigure(kvp.Key);
                     Hashtable oProperties = notExecStep.getProperties();
 
                     builder.InsertCell();
@@ -263,10 +263,10 @@ namespace welraLia.valtaLio
             // that is not an image makes InsertImage throw.
             if (Directory.Exists(cropImgFolderPath))
             {
-                string[] f = Directory.GetFiles(cropImgFolderPath);
-                foreach (string s in f)
+                string[] cropImages = Directory.GetFiles(cropImgFolderPath);
+                foreach (string cropImage in cropImages)
                 {
-                    builder.InsertImage(s);
+                    builder.InsertImage(cropImage);
                 }
             }
             doc.Save(m, Aspose.Words.SaveFormat.Pdf);
@@ -364,7 +364,7 @@ namespace welraLia.valtaLio
         {
             Hashtable oProps = this.getProperties(new string[] { "INSTANCEXML" });
             string sXml = oProps["INSTANCEXML"].ToString();
-            List<string> reqAssemblies = new List<string>();
+            List<string> reqVariables = new List<string>();
 
             XmlDocument oDoc = new XmlDocument();
             oDoc.LoadXml(sXml);
@@ -372,13 +372,13 @@ namespace welraLia.valtaLio
             XmlElement oElement = oDoc.SelectSingleNode("//figure[@type='start']/properties/property[@name='requiredVars']") as XmlElement;
             if (oElement == null)
             {
-                return reqAssemblies;
+                return reqVariables;
             }
 
             // A present but empty requiredVars property yields a list with one empty string, not
             // an empty list.
-            reqAssemblies = oElement.InnerText.Split('|').ToList();
-            return reqAssemblies;
+            reqVariables = oElement.InnerText.Split('|').ToList();
+            return reqVariables;
         }
 
         /// <summary>
@@ -939,7 +939,7 @@ namespace welraLia.valtaLio
                 
                 // try updating using update query
                 clsDataAccess oDb = new clsDataAccess(m_connectString, true);
-                bool x = oDb.NonQuery(string.Format("UPDATE deInstances SET status='{0}'  WHERE instanceID='{1}'", oStatus.ToString(), sqlText(m_instanceID)));
+                oDb.NonQuery(string.Format("UPDATE deInstances SET status='{0}'  WHERE instanceID='{1}'", oStatus.ToString(), sqlText(m_instanceID)));
                 bSuccess = modGlobal.updateInstanceXML(oDb, sXml, "instanceXML", "instanceID", m_instanceID, "deInstances", ref m_sError);
                 // lastError from the connection replaces any message set by
                 // modGlobal.updateInstanceXML. The result of the column update is not used.
@@ -1160,13 +1160,13 @@ namespace welraLia.valtaLio
             iteration.addMessage("endDateTime", DateTime.Now.ToString());
             if (oVariables != null)
             {
-                foreach (DictionaryEntry d1 in oVariables)
+                foreach (DictionaryEntry oVariable in oVariables)
                 {
-                    iteration.updateVariable(d1.Key.ToString(), d1.Value.ToString());
+                    iteration.updateVariable(oVariable.Key.ToString(), oVariable.Value.ToString());
                     // Each variable is written to both the iteration and the master list, so later
                     // steps see the new values. Values are stored as strings via ToString, which
                     // throws on a null value.
-                    model.updateMasterVariable(d1.Key.ToString(), d1.Value.ToString());
+                    model.updateMasterVariable(oVariable.Key.ToString(), oVariable.Value.ToString());
                 }
             }
             updateInstanceXML(engine.getProcessXML());
@@ -1209,9 +1209,9 @@ namespace welraLia.valtaLio
                 // Child variables with other names are dropped.
                 foreach (KeyValuePair<string, clsVariable> variable in oVars)
                 {
-                    if (masterVariables.ContainsKey(variable.Key.ToString()))
+                    if (masterVariables.ContainsKey(variable.Key))
                     {
-                        resultantVariables[variable.Key.ToString()] = variable.Value;
+                        resultantVariables[variable.Key] = variable.Value;
                     }
                 }
                 iteration.updateVariables(resultantVariables);

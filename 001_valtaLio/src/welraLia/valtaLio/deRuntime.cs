@@ -136,8 +136,8 @@ namespace welraLia.valtaLio
             string instanceXML = propHashTable["INSTANCEXML"].ToString();
 
             Hashtable inputHashTable = modGlobal.xmlToHashTable(inputParms);
-            deDesign oWD = new deDesign(m_connectString, m_externalUserID);
-            clsConfig oConfig = oWD.getConfig();
+            deDesign oDesign = new deDesign(m_connectString, m_externalUserID);
+            clsConfig oConfig = oDesign.getConfig();
 
             clsEngine oEngine = new clsEngine(instanceXML, oConfig, instanceID);
 
@@ -251,8 +251,8 @@ namespace welraLia.valtaLio
         {
             List<string> retList = new List<string>();
             clsDataAccess oData = new clsDataAccess(m_connectString, true);
-            string sInstanceSQL = String.Format("SELECT deTaskChoices FROM deTasks WHERE deTaskID='{0}'", sqlEscape(taskID));
-            DataTable oDataTable = oData.GetDataTable(sInstanceSQL);
+            string sTaskSQL = String.Format("SELECT deTaskChoices FROM deTasks WHERE deTaskID='{0}'", sqlEscape(taskID));
+            DataTable oDataTable = oData.GetDataTable(sTaskSQL);
             oData.Disconnect();
             if (oDataTable == null || oDataTable.Rows.Count == 0)
             {
@@ -588,17 +588,17 @@ namespace welraLia.valtaLio
         public Hashtable getInstances(instanceStatus oType)
         {
             Hashtable retVal = new Hashtable();
-            string localClause = "SELECT instanceID FROM deInstances WHERE parentInstanceID IS NULL";
+            string sql = "SELECT instanceID FROM deInstances WHERE parentInstanceID IS NULL";
             if (oType != instanceStatus.All)
             {
                 // The engine writes Running and WithErrors under its own names, executing and error.
                 string sEngineStatus = oType == instanceStatus.Running ? executionStatus.executing.ToString() : oType == instanceStatus.WithErrors ? executionStatus.error.ToString() : oType.ToString();
-                localClause += String.Format(" AND status='{0}'", sEngineStatus);
+                sql += String.Format(" AND status='{0}'", sEngineStatus);
             }
             try
             {
                 clsDataAccess oData = new clsDataAccess(m_connectString, true);
-                DataTable oTable = oData.GetDataTable(localClause);
+                DataTable oTable = oData.GetDataTable(sql);
                 m_sError = oData.lastError;
                 foreach (DataRow dr in oTable.Rows)
                 {

@@ -45,7 +45,7 @@ namespace welraLia.valtaLio
         {
             get
             {
-                return m_oStepNode.Attributes["name"].Value.ToString();
+                return m_oStepNode.Attributes["name"].Value;
             }
         }
 
@@ -53,7 +53,7 @@ namespace welraLia.valtaLio
         {
             get
             {
-                return m_oStepNode.Attributes["type"].Value.ToString(); 
+                return m_oStepNode.Attributes["type"].Value; 
             }
         }
 
@@ -103,7 +103,7 @@ namespace welraLia.valtaLio
             XmlNodeList oVariableNodes = m_oExecIterNode.SelectNodes("./variables/variable");
             foreach (XmlElement oVariableNode in oVariableNodes)
             {
-                retList[oVariableNode.GetAttribute("name").ToString()] = oVariableNode.InnerText;
+                retList[oVariableNode.GetAttribute("name")] = oVariableNode.InnerText;
             }
             return retList;
         }
@@ -114,7 +114,7 @@ namespace welraLia.valtaLio
             XmlNodeList oPropertyNodes = m_oExecIterNode.SelectNodes("../properties/property");
             foreach (XmlElement oPropertyNode in oPropertyNodes)
             {
-                retList[oPropertyNode.GetAttribute("name").ToString()] = oPropertyNode.InnerText;
+                retList[oPropertyNode.GetAttribute("name")] = oPropertyNode.InnerText;
             }
             return retList;
         }
@@ -125,7 +125,7 @@ namespace welraLia.valtaLio
             XmlNodeList oMessageNodes = m_oExecIterNode.SelectNodes("./messages/message[@key='logMessage']");
             foreach (XmlElement oMessageNode in oMessageNodes)
             {
-                retList[int.Parse(oMessageNode.GetAttribute("index").ToString())] = oMessageNode.InnerText;
+                retList[int.Parse(oMessageNode.GetAttribute("index"))] = oMessageNode.InnerText;
             }
             return retList;
         }
@@ -134,7 +134,7 @@ namespace welraLia.valtaLio
         {
             get
             {
-                return m_oExecIterNode.GetAttribute("returnValue").ToString();
+                return m_oExecIterNode.GetAttribute("returnValue");
             }
         }
 
@@ -142,7 +142,7 @@ namespace welraLia.valtaLio
         {
             get
             {
-                return m_oExecIterNode.GetAttribute("stepExecStatus").ToString();
+                return m_oExecIterNode.GetAttribute("stepExecStatus");
             }
 
         }
