@@ -486,9 +486,9 @@ namespace welraLia.deDataAccess
         /// (Use DELETE / UPDATE / INSERT commands and method returns the number of record affected. SELECT will return -1)
         /// </summary>
         /// <param name="oSqlComm">OleDbCommand query to use</param>
-        /// <param name="recountCount">forwards the record count of the command</param>
+        /// <param name="recordCount">forwards the record count of the command</param>
         /// <returns>Return True or False. Check LastError Property for error details</returns>
-        public Boolean NonQuery(ref OleDbCommand oSqlComm, out int recountCount)
+        public Boolean NonQuery(ref OleDbCommand oSqlComm, out int recordCount)
         {
             
             oSqlComm.Connection = oleDBConn;
@@ -496,7 +496,7 @@ namespace welraLia.deDataAccess
             try
             {
                 
-                recountCount = oSqlComm.ExecuteNonQuery();
+                recordCount = oSqlComm.ExecuteNonQuery();
                 return true;
             }
             catch (Exception e)
@@ -1098,10 +1098,8 @@ namespace welraLia.deDataAccess
             if (sWhereFieldList.EndsWith(","))
                 sWhereFieldList = sWhereFieldList.Remove(sWhereFieldList.Length - 1, 1);
             string[] whereFields = sWhereFieldList.Split(',');
-            string updateStatement;
-            string whereClause;
-            updateStatement = "";
-            whereClause = "";
+            string updateStatement = "";
+            string whereClause = "";
             List<KeyValuePair<string, object>> updateParms = new List<KeyValuePair<string, object>>();
             List<KeyValuePair<string, object>> whereParms = new List<KeyValuePair<string, object>>();
             foreach (DictionaryEntry fieldPair in oFields)
