@@ -30,27 +30,27 @@ namespace ChangeNoticeTracking
             //connect to the app database
             clsDataAccess db = new clsDataAccess(clsConfig.appConnectString);
             //create and execute the find max
-            String str = db.GetScalarValue("SELECT MAX(cnNumber) FROM cnDATA").ToString();
-            long cnNmbr = 0;
+            String sMaxNumber = db.GetScalarValue("SELECT MAX(cnNumber) FROM cnDATA").ToString();
+            long cnNumber = 0;
             //close the connection
             db.Disconnect();
             //check if the db retuned null
-            if (String.IsNullOrWhiteSpace(str))
+            if (String.IsNullOrWhiteSpace(sMaxNumber))
             {
                 //set it to 0, its the first number being entered
-                return cnNmbr;
+                return cnNumber;
             }
             else
             {
                 //result is not null, increment cnNumber by 1, if something bad happens, lets retunr 0
                 try
                 {
-                    cnNmbr = long.Parse(str);
-                    return ++cnNmbr;
+                    cnNumber = long.Parse(sMaxNumber);
+                    return ++cnNumber;
                 }
                 catch (Exception)
                 {
-                    return cnNmbr;
+                    return cnNumber;
                 }
             }
         }

@@ -30,7 +30,7 @@ namespace ChangeNoticeTracking
                     lblName.Text = dTable.Rows[0]["deTaskName"].ToString();
                     lblDesc.Text = dTable.Rows[0]["deTaskBody"].ToString();
                     lblExpDate.Text = dTable.Rows[0]["deTaskDueDate"].ToString();
-                    deRoutedItem = dTable.Rows[0]["deRoutedItem"].ToString(); ;
+                    deRoutedItem = dTable.Rows[0]["deRoutedItem"].ToString();
                 }
                 //connect to the Change Notice database
                 clsDataAccess appDB = new clsDataAccess(clsConfig.appConnectString);
