@@ -468,23 +468,23 @@ namespace welraLia.taldaRo
 
             for (int i = oVarKeys.Count - 1; i > -1; i--)
             {
-                clsVariable var = oVars[oVarKeys[i]];
+                clsVariable oVar = oVars[oVarKeys[i]];
                 if (!sExpressionLC.Contains(oVarKeys[i].ToLower())) continue;
 
-                string sVarVal = var.varValue.ToString();
+                string sVarVal = oVar.varValue.ToString();
 
-                if (var.dataType == "Number")
+                if (oVar.dataType == "Number")
                 {
                     double number = 0;
-                    if (Double.TryParse(sVarVal, out number)) sb.Append(String.Format("double {0} = {1}; \n", var.name, number.ToString(CultureInfo.InvariantCulture)));
+                    if (Double.TryParse(sVarVal, out number)) sb.Append(String.Format("double {0} = {1}; \n", oVar.name, number.ToString(CultureInfo.InvariantCulture)));
                 }
-                if (var.dataType == "String") sb.Append(String.Format("string {0} = @\"{1}\"; \n", var.name, var.varValue.ToString().Replace("\"", "\"\"")));
+                if (oVar.dataType == "String") sb.Append(String.Format("string {0} = @\"{1}\"; \n", oVar.name, oVar.varValue.ToString().Replace("\"", "\"\"")));
 
-                if (var.dataType == "Date")
+                if (oVar.dataType == "Date")
                 {
                     DateTime date = DateTime.Now;
                     if (DateTime.TryParse(sVarVal, out date))
-                        sb.Append(String.Format("DateTime {0} = DateTime.Parse(@\"{1}\"); \n", var.name, sVarVal.Replace("\"", "\"\"")));
+                        sb.Append(String.Format("DateTime {0} = DateTime.Parse(@\"{1}\"); \n", oVar.name, sVarVal.Replace("\"", "\"\"")));
                 }
             }
 
